@@ -66,7 +66,7 @@ namespace VRKneeboard {
         private async void App_Startup(object sender, StartupEventArgs e) {
 
             bool startOVR = false;
-            Api3D api3D = Api3D.D3D11; 
+            Api3D api3D = Api3D.DX11; 
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             // The mutex name has the Local\ prefix, so only one copy runs per Windows session, not
@@ -89,19 +89,19 @@ namespace VRKneeboard {
                 var arg = e.Args[i];
                 if (arg.Equals("--debug")) {
                     ((Hierarchy)log4net.LogManager.GetRepository()).Root.Level = Level.Debug;
-                    log4net.LogManager.GetRepository().RaiseConfigurationChanged(EventArgs.Empty);
+                    ((Hierarchy)log4net.LogManager.GetRepository()).RaiseConfigurationChanged(EventArgs.Empty);
                 }
                 else if (arg.Equals("--dx11")) {
-                    api3D = Api3D.D3D11;
+                    api3D = Api3D.DX11;
                 }
                 else if (arg.Equals("--dx12")) {
-                    api3D = Api3D.D3D12;
+                    api3D = Api3D.DX12;
                 }
                 else if (arg.Equals("--gl")) {
-                    api3D = Api3D.OpenGL;
+                    api3D = Api3D.GL;
                 }
                 else if (arg.Equals("--vk")) {
-                    api3D = Api3D.Vulkan;
+                    api3D = Api3D.VK;
                 }
                 else if (arg.Equals("--startovr")) {
                     startOVR = true;

@@ -3,11 +3,8 @@ using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Windows;
 using System.Windows.Ink;
-using VRKneeboardLib.Internal.Drawing;
 using Windows.Data.Json;
 using Windows.UI.Xaml;
-using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Shapes;
 using WintabDN;
 using Point = System.Windows.Point;
 

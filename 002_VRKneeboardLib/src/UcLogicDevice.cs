@@ -473,7 +473,7 @@ namespace VRKneeboardLib
                 if ((buttonsChanged & (1 << i)) != 0)
                 {
                     bool pressed = (buttons & (1 << i)) != 0;
-                    VrkTabletManager.OnButtonEvent(this, new TabButtonEventArgs(args, i, pressed ? EWintabPacketButtonCode.TPB_DOWN : EWintabPacketButtonCode.TPB_UP));
+                    VrkTabletManager.OnButtonEvent(this, new TabButtonEventArgs(args, i, pressed ? EWintabPacketButtonCode.TBN_DOWN : EWintabPacketButtonCode.TBN_UP));
                 }
             }
 
@@ -509,7 +509,7 @@ namespace VRKneeboardLib
                 if ((extButtonsChanged & (1 << i)) != 0)
                 {
                     bool pressed = (buttons & (1 << i)) != 0;
-                    VrkTabletManager.OnExtBtnEvent(this, new TabButtonEventArgs(bargs, i, pressed ? EWintabPacketButtonCode.TPB_DOWN : EWintabPacketButtonCode.TPB_UP));
+                    VrkTabletManager.OnExtBtnEvent(this, new TabButtonEventArgs(bargs, i, pressed ? EWintabPacketButtonCode.TBN_DOWN : EWintabPacketButtonCode.TBN_UP));
                 }
             }
 

@@ -211,6 +211,15 @@ namespace VRKneeboardLib
         public abstract void KeepAlive();
     }
 
+    /// <summary>
+    /// Bit numbers of TabButtonEventArgs.Button for the stylus. Bit 0 is the pen tip, which is
+    /// not a pen button.
+    /// </summary>
+    public static class StylusButtonBit
+    {
+        public const int None = 0;
+    }
+
     public class TabButtonEventArgs : StylusEventArgs
     {
         public int Button { get; }

@@ -1,6 +1,6 @@
 using LibHands;
 using OpenTK;
-using OVRShm;
+using static VRKneeboardLib.OVRShm;
 
 namespace VRKneeboardLib {
     /// <summary>

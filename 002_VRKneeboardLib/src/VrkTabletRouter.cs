@@ -195,7 +195,7 @@ namespace VRKneeboardLib
             // GetTabletFunction instead.
             var btnFun = DxInput.Instance.GetStylusFunction(ea);
 
-            if (btnFun != ButtonFunction.NONE)
+            if (btnFun != ButtonFunction.NOTHING)
             {
                 // A release sends the function with on = false. The matching press handler sends
                 // true.
@@ -217,7 +217,7 @@ namespace VRKneeboardLib
 
             var btnFun = DxInput.Instance.GetStylusFunction(ea);
 
-            if (btnFun != ButtonFunction.NONE)
+            if (btnFun != ButtonFunction.NOTHING)
             {
                 _kbs[kb].OnFunction(source, new InputFunctionEventArgs(btnFun, true));
             }
@@ -238,7 +238,7 @@ namespace VRKneeboardLib
             // Express keys on the tablet are mapped separately from stylus buttons.
             var btnFun = DxInput.Instance.GetTabletFunction(ea);
 
-            if (btnFun != ButtonFunction.NONE)
+            if (btnFun != ButtonFunction.NOTHING)
             {
                 _kbs[kb].OnFunction(source, new InputFunctionEventArgs(btnFun, false));
             }
@@ -258,7 +258,7 @@ namespace VRKneeboardLib
 
             var btnFun = DxInput.Instance.GetTabletFunction(ea);
 
-            if (btnFun != ButtonFunction.NONE)
+            if (btnFun != ButtonFunction.NOTHING)
             {
                 _kbs[kb].OnFunction(source, new InputFunctionEventArgs(btnFun, true));
             }

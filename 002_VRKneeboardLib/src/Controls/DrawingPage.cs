@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using VRKneeboardLib.Internal.Drawing;
 using Windows.Data.Json;
 using Windows.Data.Pdf;
 

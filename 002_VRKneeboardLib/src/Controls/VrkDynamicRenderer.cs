@@ -57,7 +57,7 @@ namespace VRKneeboardLib.Controls
             // Tablet id 0 is let through alongside the listed stylus tablets.
             if (StylusTabletIds.Contains(rawStylusInput.TabletDeviceId) || rawStylusInput.TabletDeviceId == 0)
             {
-                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.Down));
+                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.FIRST));
             }
         }
 
@@ -66,7 +66,7 @@ namespace VRKneeboardLib.Controls
             base.OnStylusMove(rawStylusInput);
             if (StylusTabletIds.Contains(rawStylusInput.TabletDeviceId) || rawStylusInput.TabletDeviceId == 0)
             {
-                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.Move));
+                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.INCREMENT));
             }
         }
 
@@ -75,7 +75,7 @@ namespace VRKneeboardLib.Controls
             base.OnStylusUp(rawStylusInput);
             if (StylusTabletIds.Contains(rawStylusInput.TabletDeviceId) || rawStylusInput.TabletDeviceId == 0)
             {
-                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.Up));
+                RawInputChanged?.Invoke(this, new RawInputEventArgs(rawStylusInput.GetStylusPoints(), RawStrokeMode.LAST));
             }
         }
     }

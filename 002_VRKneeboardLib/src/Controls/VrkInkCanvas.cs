@@ -90,7 +90,7 @@ namespace VRKneeboardLib.Controls
                         if (!InkPresenter.Strokes.Contains(rawPoints))
                             InkPresenter.Strokes.Add(rawPoints);
 
-                        RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.Down));
+                        RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.FIRST));
                         // Strokes more than 1000 ms after the last pen-up start a new gesture;
                         // nearer ones can combine with the previous stroke.
                         if ((DateTime.Now - lastGestureEnd).TotalMilliseconds > 1000)
@@ -121,7 +121,7 @@ namespace VRKneeboardLib.Controls
                     {
                         StylusPoint sp = new StylusPoint(pt.X, pt.Y, pressureNormalized);
                         winTabPoints.Add(sp);
-                        RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.Move));
+                        RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.INCREMENT));
                     }
 
                     break;
@@ -149,7 +149,7 @@ namespace VRKneeboardLib.Controls
 
                             StylusPoint sp = new StylusPoint(pt.X, pt.Y, pressureNormalized);
                             winTabPoints.Add(sp);
-                            RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.Up));
+                            RawInputChanged?.Invoke(this, new RawInputEventArgs(new[] {sp}, RawStrokeMode.LAST));
 
                             // The preview stroke is always removed; Ink mode then adds a final
                             // stroke with the real attributes.
