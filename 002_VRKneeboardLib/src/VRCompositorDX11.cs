@@ -249,8 +249,8 @@ namespace VRKneeboardLib
 
                     if (_notification != null)
                     {
-                        var centerX = _background.Size.Width;
-                        var centerY = _background.Size.Height;
+                        var centerX = _background.Size.Width / 2;
+                        var centerY = _background.Size.Height / 2;
 
                         // Half sizes are truncated to whole units, so an odd width of 101 gives 50
                         // on each side and the drawn notification is one unit narrower.

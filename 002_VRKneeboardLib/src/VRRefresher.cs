@@ -236,6 +236,7 @@ namespace VRKneeboardLib
                                 if (notificationBitmap != null)
                                 {
                                     notificationBitmap = null;
+                                    _compositor.SetNotificationImage(null);
                                     UpdateVRContent();
                                 }
                             }
@@ -309,12 +310,13 @@ namespace VRKneeboardLib
         }
 
         /// <summary>
-        /// Times are in seconds. The fade-out phase starts when the fade-in ends. This only sets
-        /// the timing; no redraw is requested here.
+        /// Times are in seconds. The fade-out phase starts when the fade-in ends. This hands the
+        /// bitmap to the compositor and sets the timing; no redraw is requested here.
         /// </summary>
         public void StartNotification(BitmapSource bmp, double timeIn, double timeOut)
         {
             notificationBitmap = bmp;
+            _compositor.SetNotificationImage(bmp);
             notificationStart = DateTime.Now;
             notificationInEnd = notificationStart.Add(TimeSpan.FromSeconds(timeIn));
             notificationOutEnd = notificationInEnd.Add(TimeSpan.FromSeconds(timeOut));

@@ -667,6 +667,7 @@ namespace VRKneeboardLib.Controls
 			}
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusMove += PenTablet_StylusMove;
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusInAirMove += PenTablet_StylusMove;
+			VrkTabletRouter.GetEventHelper(KneeboardId).StylusLeave += PenTablet_StylusLeave;
 		}
 
 		public void DetachPenTablet()
@@ -677,6 +678,7 @@ namespace VRKneeboardLib.Controls
 			}
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusMove -= PenTablet_StylusMove;
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusInAirMove -= PenTablet_StylusMove;
+			VrkTabletRouter.GetEventHelper(KneeboardId).StylusLeave -= PenTablet_StylusLeave;
 		}
 
 		private InkCanvasEditingMode GetDefaultInkMode()
