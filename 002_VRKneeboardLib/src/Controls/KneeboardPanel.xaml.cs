@@ -339,7 +339,7 @@ namespace VRKneeboardLib.Controls
 
         private readonly object _ctrlLock = new object();
 
-        private IKneeboardControl CurPanel => Tabs.SelectedItem != null ? (IKneeboardControl)((TabItem)Tabs.SelectedItem).Content : null;
+        public IKneeboardControl CurPanel => Tabs.SelectedItem != null ? (IKneeboardControl)((TabItem)Tabs.SelectedItem).Content : null;
 
         public KneeboardPanel()
         {
