@@ -29,7 +29,7 @@ namespace VRKneeboard
         /// </summary>
         private static readonly string LastLayoutFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VRK", "LastLayout.vrkl");
 
-        private readonly DebugWindow debugWindow = new DebugWindow();
+        private readonly DebugWindow debugWindow;
 
         private KneeboardPanel[] Panels => new[] { KB1, KB2 };
 
@@ -38,6 +38,8 @@ namespace VRKneeboard
         public MainWindow()
         {
             InitializeComponent();
+            // Made after this window, which is then the application's main window.
+            debugWindow = new DebugWindow();
 
             // The router's helpers are indexed by KneeboardId - 1, which must be set before the
             // overlay, because setting the overlay attaches the panel to its helper.

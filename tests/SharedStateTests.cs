@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Threading;
+using OpenTK;
+using SharpDX.DirectInput;
+using VRKneeboardLib;
+using Xunit;
+
+namespace VRKneeboard.Tests
+{
+    // VROverlay.ActiveKneeboards/ActiveOverlay, VrkTabletRouter, DxInput.Instance and the stand-in
+    // keyboard are process-wide, so these tests never run in parallel with each other.
+    [CollectionDefinition("Shared input and overlay state", DisableParallelization = true)]
+    public class SharedStateCollection
+    {
+    }
+
+    [Collection("Shared input and overlay state")]
+    public class VROverlayTests
+    {
+        [Fact]
+        public void BitmapAspectGivesThePanelItsHitArea()
+        {
+            var ovl = new DummyVROverlay();
+            ovl.DefaultWidth = 0.4f;
+            ovl.Position = new Vector3(0f, 0f, -1f);
+            ovl.Rotation = Quaternion.Identity;
+            var forward = new Vector3(0f, 0f, -1f);
+
+            // 4:3 → 0.4 m wide, 0.3 m high. Applied on a background task.
+            ovl.SetBitmap(new CompositorResult(400, 300, 1600));
+
+            Assert.True(SpinWait.SpinUntil(() => ovl.RayHitsOverlay(forward, Vector3.Zero), 5000));
+            Assert.Equal(4f / 3f, ovl.BitmapAspectRatio, 5);
+            // 0.2 m up is above the 0.15 m half height (a 3:4 panel would still be hit).
+            Assert.False(ovl.RayHitsOverlay(forward, new Vector3(0f, 0.2f, 0f)));
+        }
+
+        [Fact]
+        public void FirstStartedOverlayIsActiveUntilItStops()
+        {
+            var a = new DummyVROverlay();
+            var b = new DummyVROverlay();
+            try
+            {
+                Assert.True(a.StartOverlay());
+                Assert.True(b.StartOverlay());
+                Assert.Same(a, VROverlay.ActiveOverlay);
+                Assert.Equal(new VROverlay[] { a, b }, VROverlay.ActiveKneeboards);
+
+                a.StopOverlay();
+                Assert.Same(b, VROverlay.ActiveOverlay);
+                b.StopOverlay();
+                Assert.Null(VROverlay.ActiveOverlay);
+            }
+            finally
+            {
+                a.StopOverlay();
+                b.StopOverlay();
+            }
+        }
+    }
+
+    [Collection("Shared input and overlay state")]
+    public class KeyboardRoutingTests
+    {
+        private static readonly KeyCombo Combo = new KeyCombo(new[] { Key.LeftControl, Key.M });
+
+        [Fact]
+        public void MappedComboReachesActiveKneeboard()
+        {
+            InitRouter(2);
+            var kb1 = new DummyVROverlay();
+            var kb2 = new DummyVROverlay();
+            var toKb1 = new BlockingCollection<InputFunctionEventArgs>();
+            var toKb2 = new BlockingCollection<InputFunctionEventArgs>();
+            VrkTabletRouter.GetEventHelper(1).Function += (s, e) => toKb1.Add(e);
+            VrkTabletRouter.GetEventHelper(2).Function += (s, e) => toKb2.Add(e);
+            DxInput.Instance.KeyFunctions[Combo] = ButtonFunction.PAGE_DOWN;
+            try
+            {
+                kb1.StartOverlay();
+                kb2.StartOverlay();
+                VROverlay.SetActiveOverlay(kb2);
+                DxInput.Instance.Start();
+
+                Keyboard.SetPressedKeys(Key.LeftControl, Key.M);
+                Assert.True(toKb2.TryTake(out InputFunctionEventArgs down, 5000));
+                Assert.Equal((ButtonFunction.PAGE_DOWN, true), (down.Function, down.IsOn));
+
+                Keyboard.SetPressedKeys();
+                Assert.True(toKb2.TryTake(out InputFunctionEventArgs up, 5000));
+                Assert.Equal((ButtonFunction.PAGE_DOWN, false), (up.Function, up.IsOn));
+                Assert.Empty(toKb1);
+            }
+            finally
+            {
+                CleanUp(kb1, kb2);
+            }
+        }
+
+        [Fact]
+        public void WithNoActiveKneeboardTheFunctionIsDropped()
+        {
+            InitRouter(1);
+            var got = new BlockingCollection<InputFunctionEventArgs>();
+            VrkTabletRouter.GetEventHelper(1).Function += (s, e) => got.Add(e);
+            var seen = new BlockingCollection<KeyCombo>();
+            DxInput.KeyComboHandler onCombo = (s, e) => seen.Add(e.KeyCombo);
+            DxInput.Instance.KeyCombo += onCombo;
+            DxInput.Instance.KeyFunctions[Combo] = ButtonFunction.PAGE_DOWN;
+            try
+            {
+                Assert.Null(VROverlay.ActiveOverlay);
+                DxInput.Instance.Start();
+
+                // KeyCombo is raised by the pass that then routes the functions; the input thread
+                // survives the press and the release.
+                Keyboard.SetPressedKeys(Key.LeftControl, Key.M);
+                Assert.True(seen.TryTake(out KeyCombo pressed, 5000));
+                Assert.Equal(Combo, pressed);
+                Keyboard.SetPressedKeys();
+                Assert.True(seen.TryTake(out KeyCombo released, 5000));
+                Assert.Equal(0, released.Count);
+            }
+            finally
+            {
+                // Stop waits for the input thread, so every pass above has finished.
+                CleanUp();
+                DxInput.Instance.KeyCombo -= onCombo;
+            }
+
+            Assert.Empty(got);
+        }
+
+        // Linux only: a second handler on a VrkTabletManager event makes the runtime load the
+        // event's argument types, whose System.Windows.Point is in WindowsBase (not installed).
+        // Init and DxInput.Start both subscribe, so the router's tablet handlers (not on the
+        // keyboard path) are detached again after Init.
+        private static void InitRouter(int kneeboards)
+        {
+            VrkTabletRouter.Init(kneeboards);
+            foreach (EventInfo ev in typeof(VrkTabletManager).GetEvents(BindingFlags.Public | BindingFlags.Static))
+            {
+                typeof(VrkTabletManager).GetField(ev.Name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+        }
+
+        private static void CleanUp(params VROverlay[] overlays)
+        {
+            DxInput.Instance.Stop();
+            Keyboard.SetPressedKeys();
+            DxInput.Instance.KeyFunctions.Remove(Combo);
+            DxInput.Instance.KeyboardActive.Clear();
+            foreach (VROverlay o in overlays)
+            {
+                o.StopOverlay();
+            }
+        }
+    }
+}
