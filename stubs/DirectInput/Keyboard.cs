@@ -17,7 +17,7 @@ namespace SharpDX.DirectInput
         private static Key[] pressedKeys = new Key[0];
 
         public Keyboard(DirectInput directInput)
-            : base(new DeviceInstance(new Guid("6F1D2B61-D5A0-11CF-BFC7-444553540000"), "Keyboard"))
+            : base(new DeviceInstance(Guid.Empty, "Keyboard"))
         {
             lock (KeysSync)
             {
