@@ -74,6 +74,9 @@ namespace VRKneeboard {
             if (!appLock.TryAcquireExclusiveLock()) {
                 MessageBox.Show("VRK is already running", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Application.Current.Shutdown();
+                // WPF would still open the StartupUri window after Shutdown.
+                StartupUri = null;
+                return;
             }
             Logger.Info($"Application Startup: {VersionChecker.GetRunningVersionString()}");
             var sb = new System.Text.StringBuilder();
@@ -110,6 +113,8 @@ namespace VRKneeboard {
                     if (!OculusVROverlay.Init(e.Args[i], api3D)) {
                         MessageBox.Show("Unable to start Oculus Interface", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                         Application.Current.Shutdown();
+                        StartupUri = null;
+                        return;
                     }
                 }
                 else if (arg.Equals("--waitdebugger")) {
@@ -149,6 +154,8 @@ namespace VRKneeboard {
                     Logger.Error(ex);
                     MessageBox.Show($"Profile upgrade error: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     Shutdown(1);
+                    StartupUri = null;
+                    return;
                 }
                 // With no default profile, one is built from the legacy configuration, or a blank
                 // one if that import throws. It is saved as the default either way.
@@ -195,6 +202,8 @@ namespace VRKneeboard {
                     Logger.Error(ex);
                     MessageBox.Show($"Profile upgrade error: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     Shutdown(1);
+                    StartupUri = null;
+                    return;
                 }
                 if (VRKCurProfile == null) {
                     Logger.Error($"Unble to load profile {VRKProfileName}, reverting to default");

@@ -31,6 +31,8 @@ namespace VRKneeboard
 
         private readonly DebugWindow debugWindow;
 
+        private bool kb2Enabled;
+
         private KneeboardPanel[] Panels => new[] { KB1, KB2 };
 
         private KneeboardPanel ActivePanel => Panels.FirstOrDefault(kb => kb.Overlay == VROverlay.ActiveOverlay) ?? KB1;
@@ -63,6 +65,7 @@ namespace VRKneeboard
         {
             VrkProfile p = App.VRKCurProfile;
 
+            VRRefresher.SuperSamplingRatio = p.SuperSampling / 10d;
             VRRefresher.CursorSize = p.CursorSize;
             VRRefresher.CursorUnfocusedSize = p.CursorUnfocusedSize;
             VROverlay.DefaultWFactor = p.VR_DefaultFocusFactorW;
@@ -95,6 +98,10 @@ namespace VRKneeboard
             KB2.VrVisible = p.Kneeboard2Visible;
             // Hidden, not collapsed: the panel keeps its size, which its VR rendering uses.
             KB2.Visibility = p.Kneeboard2Visible ? Visibility.Visible : Visibility.Hidden;
+            if (IsLoaded)
+            {
+                EnableKB2(p.Kneeboard2Visible);
+            }
 
             // A tablet assigned to kneeboard 2 feeds it; every other tablet feeds kneeboard 1.
             foreach (VrkTablet tablet in VrkTabletManager.GetTablets())
@@ -160,7 +167,7 @@ namespace VRKneeboard
         {
             // Enabled once laid out, KB1 first, so that ActiveKneeboards follows KneeboardId.
             KB1.Enable();
-            KB2.Enable();
+            EnableKB2(App.VRKCurProfile.Kneeboard2Visible);
             UpdateActive(VROverlay.ActiveOverlay);
             DxInput.Instance.Start();
             if (App.VRKCurProfile.OVR_AutostartExe)
@@ -176,8 +183,41 @@ namespace VRKneeboard
             {
                 return;
             }
-            KB1.AddPanel("Notes", new NotesControl());
-            KB2.AddPanel("Notes", new NotesControl());
+            KB1.AddPanel("Notes", NewNotes());
+            KB2.AddPanel("Notes", NewNotes());
+        }
+
+        /// <summary>
+        /// Kneeboard 2 runs in VR only while the profile shows it: a started overlay is visible
+        /// and takes part in the active switch.
+        /// </summary>
+        private void EnableKB2(bool enable)
+        {
+            if (enable == kb2Enabled)
+            {
+                return;
+            }
+            kb2Enabled = enable;
+            if (enable)
+            {
+                KB2.Enable();
+            }
+            else
+            {
+                // The active role then passes to KB1 without a change event.
+                KB2.Disable();
+            }
+            UpdateActive(VROverlay.ActiveOverlay);
+        }
+
+        /// <summary>
+        /// A new tab gets its first page before it is added, as the layout loader does.
+        /// </summary>
+        private static NotesControl NewNotes()
+        {
+            NotesControl notes = new NotesControl();
+            notes.AddNewPage();
+            return notes;
         }
 
         /// <summary>
@@ -286,53 +326,48 @@ namespace VRKneeboard
             }
         }
 
-        private T CurrentTab<T>() where T : class
-        {
-            T ctrl = ActivePanel.CurPanel as T;
-            if (ctrl == null)
-            {
-                MessageBox.Show($"The current tab is not a {typeof(T).Name}", "VR Kneeboard", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            return ctrl;
-        }
-
+        // Each document opens in a new tab of the active kneeboard, named after its file or folder.
         private async void OpenPdf_Click(object sender, RoutedEventArgs e)
         {
-            NotesControl notes = CurrentTab<NotesControl>();
-            string file = notes == null ? null : AskFile("PDF document|*.pdf");
+            string file = AskFile("PDF document|*.pdf");
             if (file != null)
             {
+                NotesControl notes = new NotesControl();
                 await notes.LoadPdf(file);
+                ActivePanel.AddPanel(Path.GetFileNameWithoutExtension(file), notes);
             }
         }
 
         private async void OpenDirectory_Click(object sender, RoutedEventArgs e)
         {
-            NotesControl notes = CurrentTab<NotesControl>();
             OpenFolderDialog dlg = new OpenFolderDialog();
-            if (notes != null && dlg.ShowDialog() == true)
+            if (dlg.ShowDialog() == true)
             {
+                NotesControl notes = new NotesControl();
                 await notes.LoadDirectory(dlg.FolderName);
+                ActivePanel.AddPanel(Path.GetFileName(dlg.FolderName), notes);
             }
         }
 
         private async void OpenForm_Click(object sender, RoutedEventArgs e)
         {
-            NotesControl notes = CurrentTab<NotesControl>();
-            string file = notes == null ? null : AskFile("Form|*.pdf;*.png;*.jpg;*.jpeg;*.bmp|All files|*.*");
+            string file = AskFile("Form|*.pdf;*.png;*.jpg;*.jpeg;*.bmp|All files|*.*");
             if (file != null)
             {
+                NotesControl notes = new NotesControl();
                 await notes.LoadForm(file);
+                ActivePanel.AddPanel(Path.GetFileNameWithoutExtension(file), notes);
             }
         }
 
         private async void OpenText_Click(object sender, RoutedEventArgs e)
         {
-            TextNotesControl text = CurrentTab<TextNotesControl>();
-            string file = text == null ? null : AskFile("Text file|*.txt|All files|*.*");
+            string file = AskFile("Text file|*.txt|All files|*.*");
             if (file != null)
             {
+                TextNotesControl text = new TextNotesControl();
                 await text.LoadText(File.ReadAllText(file));
+                ActivePanel.AddPanel(Path.GetFileNameWithoutExtension(file), text);
             }
         }
 
@@ -353,12 +388,14 @@ namespace VRKneeboard
 
         private void AddNotes_Click(object sender, RoutedEventArgs e)
         {
-            ActivePanel.AddPanel("Notes", new NotesControl());
+            ActivePanel.AddPanel("Notes", NewNotes());
         }
 
         private void AddText_Click(object sender, RoutedEventArgs e)
         {
-            ActivePanel.AddPanel("Text", new TextNotesControl());
+            TextNotesControl text = new TextNotesControl();
+            text.AddNewPage();
+            ActivePanel.AddPanel("Text", text);
         }
 
         private void AddCalculator_Click(object sender, RoutedEventArgs e)

@@ -339,7 +339,7 @@ namespace VRKneeboardLib.Controls
 
         private readonly object _ctrlLock = new object();
 
-        public IKneeboardControl CurPanel => Tabs.SelectedItem != null ? (IKneeboardControl)((TabItem)Tabs.SelectedItem).Content : null;
+        private IKneeboardControl CurPanel => Tabs.SelectedItem != null ? (IKneeboardControl)((TabItem)Tabs.SelectedItem).Content : null;
 
         public KneeboardPanel()
         {
