@@ -41,7 +41,10 @@ namespace VRKneeboard.Tests
             Assert.Equal(90, p.Tablet_Rotation);
             Assert.Equal(0.15f, p.VR_Px);
             Assert.Equal(-0.15f, p.VR_Px2);
-            AssertRotation(Quaternion.FromEulerAngles(Rad(-70f), Rad(-10f), 0f), p);
+            // The default pose turns the panel's normal (+Z) 10° towards -X, then tilts it 70° about X.
+            Vector3 n = Vector3.Transform(Vector3.UnitZ, new Quaternion(p.VR_RotX, p.VR_RotY, p.VR_RotZ, p.VR_RotW));
+            Assert.Equal(70.0, MathHelper.RadiansToDegrees(Math.Atan2(n.Y, n.Z)), 3);
+            Assert.Equal(-10.0, MathHelper.RadiansToDegrees(Math.Asin(n.X)), 3);
         }
 
         [Fact]
@@ -53,7 +56,7 @@ namespace VRKneeboard.Tests
             Assert.Equal(20, p.SuperSampling);
             Assert.Equal(180, p.Tablet_Rotation);
             // The angles are negated and passed as (pitch, yaw, roll).
-            AssertRotation(Quaternion.FromEulerAngles(Rad(-20f), Rad(-30f), Rad(-10f)), p);
+            AssertRotation(VrkProfile.FromPitchYawRoll(Rad(-20f), Rad(-30f), Rad(-10f)), p);
         }
 
         [Fact]

@@ -34,19 +34,21 @@ namespace VRKneeboard.Tests
 
     public class OpenVRUtilsTests
     {
-        // One rotation per branch of the matrix-to-quaternion conversion (positive trace, then
-        // the largest diagonal entry on X, Y or Z).
+        // OpenVROverlay hands SteamVR the matrix of the inverted rotation; read back as SteamVR's
+        // poses are read, it must be the kneeboard's rotation. One rotation per branch of the
+        // matrix-to-quaternion conversion (positive trace, then the largest diagonal entry on X,
+        // Y or Z).
         [Theory]
         [InlineData(0f, 1f, 0f, 30f)]
         [InlineData(1f, 0f, 0f, 180f)]
         [InlineData(0f, 1f, 0f, 180f)]
         [InlineData(0f, 0f, 1f, 180f)]
-        public void PoseSurvivesHmdMatrix(float ax, float ay, float az, float degrees)
+        public void InvertedRotationReachesSteamVRAsRotation(float ax, float ay, float az, float degrees)
         {
             var pos = new Vector3(1f, 2f, -3f);
             var rot = Quaternion.FromAxisAngle(new Vector3(ax, ay, az), MathHelper.DegreesToRadians(degrees));
 
-            var back = new OpenVRUtils.RigidTransform(new OpenVRUtils.RigidTransform(pos, rot).ToHmdMatrix34());
+            var back = new OpenVRUtils.RigidTransform(new OpenVRUtils.RigidTransform(pos, Quaternion.Invert(rot)).ToHmdMatrix34());
 
             Assert.True((back.Pos - pos).Length < 1e-5f, $"position {back.Pos}");
             // q and -q are the same rotation.
@@ -58,13 +60,13 @@ namespace VRKneeboard.Tests
         [Fact]
         public void GazeOfYaw90LooksAlongMinusX()
         {
-            var pose = new OpenVRUtils.RigidTransform(new Vector3(0.5f, 1.2f, 0f),
-                Quaternion.FromAxisAngle(Vector3.UnitY, MathHelper.PiOver2));
+            // A device turned 90° about Y at (0.5, 1.2, 0), as SteamVR reports it: rows of [R | pos].
+            var pose = new Valve.VR.HmdMatrix34_t { m2 = 1f, m3 = 0.5f, m5 = 1f, m7 = 1.2f, m8 = -1f };
 
-            Matrix3x4 gl = OpenVRUtils.ToGLMatrix(pose.ToHmdMatrix34());
+            Matrix3x4 gl = OpenVRUtils.ToGLMatrix(pose);
 
             Assert.True((-gl.Column2 - new Vector3(-1f, 0f, 0f)).Length < 1e-5f, $"gaze {-gl.Column2}");
-            Assert.True((gl.Column3 - pose.Pos).Length < 1e-6f, $"position {gl.Column3}");
+            Assert.True((gl.Column3 - new Vector3(0.5f, 1.2f, 0f)).Length < 1e-6f, $"position {gl.Column3}");
         }
     }
 

@@ -222,6 +222,15 @@ namespace VRKneeboard
 		}
 
 		/// <summary>
+		/// Pitch turns about X, yaw about Y and roll about Z (radians), applied roll first. OpenTK
+		/// 2.0.0's Quaternion.FromEulerAngles turns its arguments about Z, Y and X instead.
+		/// </summary>
+		public static Quaternion FromPitchYawRoll(float pitch, float yaw, float roll)
+		{
+			return Quaternion.FromAxisAngle(Vector3.UnitX, pitch) * Quaternion.FromAxisAngle(Vector3.UnitY, yaw) * Quaternion.FromAxisAngle(Vector3.UnitZ, roll);
+		}
+
+		/// <summary>
 		/// Returns false without writing when the name is null or holds invalid file-name
 		/// characters. Any existing file of that name is overwritten. Missing keys are filled
 		/// first, so every saved file is complete. I/O errors propagate and leave Dirty unchanged.
@@ -278,7 +287,7 @@ namespace VRKneeboard
 				!ContainsKey(VR_RotZKey) && !ContainsKey(VR_RotWKey) && ContainsKey("VR_Roll") && ContainsKey("VR_Pitch") && ContainsKey("VR_Yaw"))
 			{
 				//We copy from those values!
-				var q = OpenTK.Quaternion.FromEulerAngles((float) (-(float) this["VR_Pitch"] * Math.PI / 180), (float) (-(float) this["VR_Yaw"] * Math.PI / 180), (float) (-(float)this["VR_Roll"] * Math.PI / 180));
+				var q = FromPitchYawRoll((float) (-(float) this["VR_Pitch"] * Math.PI / 180), (float) (-(float) this["VR_Yaw"] * Math.PI / 180), (float) (-(float)this["VR_Roll"] * Math.PI / 180));
 				// The legacy Euler angles are converted before the default rotation step below. If
 				// the order were reversed, the defaults would fill the quaternion keys and this
 				// migration would never run. Angles are in degrees and are negated before the
@@ -296,7 +305,7 @@ namespace VRKneeboard
 			// arguments.
 			if (!ContainsKey(VR_RotXKey) || !ContainsKey(VR_RotYKey) || !ContainsKey(VR_RotZKey) || !ContainsKey(VR_RotWKey))
 			{
-				var q = OpenTK.Quaternion.FromEulerAngles(-70 / 180f * (float)Math.PI, -10 / 180f * (float)Math.PI, 0);
+				var q = FromPitchYawRoll(-70 / 180f * (float)Math.PI, -10 / 180f * (float)Math.PI, 0);
 				this[VR_RotXKey] = q.X;
 				this[VR_RotYKey] = q.Y;
 				this[VR_RotZKey] = q.Z;
@@ -616,7 +625,7 @@ namespace VRKneeboard
 				!ContainsKey(VR_RotZ2Key) && !ContainsKey(VR_RotW2Key) && ContainsKey("VR_Roll2") && ContainsKey("VR_Pitch2") && ContainsKey("VR_Yaw2"))
 			{
 				//We copy from those values!
-				var q = OpenTK.Quaternion.FromEulerAngles((float)(-(float)this["VR_Pitch2"] * Math.PI / 180), (float)(-(float)this["VR_Yaw2"] * Math.PI / 180), (float)(-(float)this["VR_Roll2"] * Math.PI / 180));
+				var q = FromPitchYawRoll((float)(-(float)this["VR_Pitch2"] * Math.PI / 180), (float)(-(float)this["VR_Yaw2"] * Math.PI / 180), (float)(-(float)this["VR_Roll2"] * Math.PI / 180));
 				this[VR_RotX2Key] = q.X;
 				this[VR_RotY2Key] = q.Y;
 				this[VR_RotZ2Key] = q.Z;
@@ -628,7 +637,7 @@ namespace VRKneeboard
 			{
 				// The default for the second panel uses +10° where the first panel uses -10°, so
 				// the two panels are mirrored.
-				var q = OpenTK.Quaternion.FromEulerAngles(-70 / 180f * (float)Math.PI, 10 / 180f * (float)Math.PI, 0);
+				var q = FromPitchYawRoll(-70 / 180f * (float)Math.PI, 10 / 180f * (float)Math.PI, 0);
 				this[VR_RotX2Key] = q.X;
 				this[VR_RotY2Key] = q.Y;
 				this[VR_RotZ2Key] = q.Z;

@@ -63,21 +63,26 @@ namespace VRKneeboardLib
                 Rot = new Quaternion(x, y, z, w);
             }
 
+            /// <summary>
+            /// Writes the rotation block transposed (the row-vector layout): SteamVR, which reads
+            /// the matrix as above, receives the inverse of Rot. OpenVROverlay passes the inverted
+            /// rotation, so SteamVR gets the kneeboard's Rotation.
+            /// </summary>
             public HmdMatrix34_t ToHmdMatrix34()
             {
                 Quaternion q = Rot.Normalized();
                 float x = q.X, y = q.Y, z = q.Z, w = q.W;
                 HmdMatrix34_t m = new HmdMatrix34_t();
                 m.m0 = 1 - 2 * (y * y + z * z);
-                m.m1 = 2 * (x * y - z * w);
-                m.m2 = 2 * (x * z + y * w);
+                m.m1 = 2 * (x * y + z * w);
+                m.m2 = 2 * (x * z - y * w);
                 m.m3 = Pos.X;
-                m.m4 = 2 * (x * y + z * w);
+                m.m4 = 2 * (x * y - z * w);
                 m.m5 = 1 - 2 * (x * x + z * z);
-                m.m6 = 2 * (y * z - x * w);
+                m.m6 = 2 * (y * z + x * w);
                 m.m7 = Pos.Y;
-                m.m8 = 2 * (x * z - y * w);
-                m.m9 = 2 * (y * z + x * w);
+                m.m8 = 2 * (x * z + y * w);
+                m.m9 = 2 * (y * z - x * w);
                 m.m10 = 1 - 2 * (x * x + y * y);
                 m.m11 = Pos.Z;
                 return m;
