@@ -22,7 +22,7 @@ namespace VRKneeboardLib
         /// </summary>
         private const int ShmSize = 64 * 1024 * 1024;
         private const int BmpOff = 1024 * 1024;
-        private const int BmpMaxSize = 31 * 1024 * 1024;
+        internal const int BmpMaxSize = 31 * 1024 * 1024;
         private const int NumOverlays = 2;
 
         private IntPtr[] bmpPtr = new IntPtr[NumOverlays];

@@ -186,6 +186,11 @@ namespace VRKneeboardLib
             try
             {
                 uint sz = (uint)(image.Stride * image.Height);
+                if (sz > BmpMaxSize)
+                {
+                    Logger.Error(string.Format("Bitmap of {0} bytes does not fit the shared memory slot of {1} bytes, frame skipped", sz, BmpMaxSize));
+                    return false;
+                }
                 // The pixels are copied under the lock too, so the overlay process never reads a
                 // half-written slot.
                 return UpdateBlock((ref ShmKbStruct kb) =>

@@ -191,7 +191,7 @@ namespace VRKneeboardLib
 
         public override void Recenter()
         {
-            OpenVR.System.ResetSeatedZeroPose();
+            OpenVR.System?.ResetSeatedZeroPose();
         }
 
         protected override void StopOverlayInt()

@@ -481,7 +481,7 @@ namespace VRKneeboardLib
             }
 
             _position += ArrangeTranslation.Value;
-            _rotation = ArrangeRotation.Value * _rotation;
+            _rotation *= ArrangeRotation.Value;
         }
 
         private void UpdateOverlayVectors(OpenTK.Vector3 pos, OpenTK.Quaternion rot)

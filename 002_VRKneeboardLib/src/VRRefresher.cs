@@ -215,6 +215,10 @@ namespace VRKneeboardLib
                             }
 
                             var now = DateTime.Now;
+                            // While a notification fades, each frame asks for the next one (at most
+                            // one per MaxFrameTimeMs); the first frame after the fade clears it.
+                            if (now < notificationOutEnd)
+                                UpdateVRCursor();
                             if (DateTime.Now < notificationInEnd)
                             {
                                 // Fade-in: alpha rises linearly from 0 to 1 across the in-phase.
@@ -311,7 +315,7 @@ namespace VRKneeboardLib
 
         /// <summary>
         /// Times are in seconds. The fade-out phase starts when the fade-in ends. This hands the
-        /// bitmap to the compositor and sets the timing; no redraw is requested here.
+        /// bitmap to the compositor, sets the timing and requests the first frame of the fade.
         /// </summary>
         public void StartNotification(BitmapSource bmp, double timeIn, double timeOut)
         {
@@ -320,6 +324,7 @@ namespace VRKneeboardLib
             notificationStart = DateTime.Now;
             notificationInEnd = notificationStart.Add(TimeSpan.FromSeconds(timeIn));
             notificationOutEnd = notificationInEnd.Add(TimeSpan.FromSeconds(timeOut));
+            UpdateVRCursor();
         }
 
         /// <summary>

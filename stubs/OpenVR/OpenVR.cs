@@ -1,6 +1,7 @@
 // Stand-in for the OpenVR C# binding (Valve.VR): the SteamVR runtime is not rebuilt; no runtime
 // or headset is present. It holds only the members that OpenVROverlay.cs uses. The probes answer
-// false, Init fails, and every call that would need the runtime does nothing and reports failure.
+// false, Init fails (so System, Compositor and Overlay stay null), and every call that would need
+// the runtime does nothing and reports failure.
 using System;
 
 namespace Valve.VR
@@ -10,25 +11,19 @@ namespace Valve.VR
         public const uint k_unMaxTrackedDeviceCount = 64;
         public const uint k_unTrackedDeviceIndex_Hmd = 0;
 
-        private static readonly CVRSystem _system = new CVRSystem();
-        private static readonly CVRCompositor _compositor = new CVRCompositor();
-        private static readonly CVROverlay _overlay = new CVROverlay();
-
-        // Harmless instances, so a call made without a successful Init (Recenter, for example)
-        // fails quietly instead of throwing.
         public static CVRSystem System
         {
-            get { return _system; }
+            get { return null; }
         }
 
         public static CVRCompositor Compositor
         {
-            get { return _compositor; }
+            get { return null; }
         }
 
         public static CVROverlay Overlay
         {
-            get { return _overlay; }
+            get { return null; }
         }
 
         public static bool IsRuntimeInstalled()
