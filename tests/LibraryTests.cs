@@ -117,6 +117,8 @@ namespace VRKneeboard.Tests
                     Timestamp = 0x1_0000_0007,
                     LeftHandPos = new Vector3(0f, 0f, -0.5f),
                     RightHandPos = new Vector3(0.1f, 0f, 0f),
+                    LeftHandVel = new Vector3(0f, 0f, -1f),
+                    RightHandVel = new Vector3(1f, 0f, 0f),
                     LeftHandRotation = Quaternion.Identity,
                     RightHandRotation = Quaternion.Identity,
                 });
@@ -136,6 +138,9 @@ namespace VRKneeboard.Tests
                 Assert.Equal(7u, shm.Hands_Timestamp);
                 AssertNear(new Vector3(0.5f, 2f, 3f), shm.HandLeft_PositionX, shm.HandLeft_PositionY, shm.HandLeft_PositionZ);
                 AssertNear(new Vector3(1f, 2f, 2.9f), shm.HandRight_PositionX, shm.HandRight_PositionY, shm.HandRight_PositionZ);
+                // Velocities are directions: turned with the head, not moved by its position.
+                AssertNear(new Vector3(-1f, 0f, 0f), shm.HandLeft_VelX, shm.HandLeft_VelY, shm.HandLeft_VelZ);
+                AssertNear(new Vector3(0f, 0f, -1f), shm.HandRight_VelX, shm.HandRight_VelY, shm.HandRight_VelZ);
                 // An unrotated hand takes the head's orientation (q and -q are the same rotation).
                 float dot = s * shm.HandLeft_OrientationY + s * shm.HandLeft_OrientationW;
                 Assert.True(Math.Abs(Math.Abs(dot) - 1f) < 1e-5f, $"orientation dot {dot}");

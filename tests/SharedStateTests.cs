@@ -12,8 +12,20 @@ namespace VRKneeboard.Tests
     // VROverlay.ActiveKneeboards/ActiveOverlay, VrkTabletRouter, DxInput.Instance and the stand-in
     // keyboard are process-wide, so these tests never run in parallel with each other.
     [CollectionDefinition("Shared input and overlay state", DisableParallelization = true)]
-    public class SharedStateCollection
+    public class SharedStateCollection : ICollectionFixture<AttachedJoystick>
     {
+    }
+
+    // DxInput lists the game controllers once, when DxInput.Instance is first used, so the stand-in
+    // stick is attached before any test of the collection runs.
+    public class AttachedJoystick
+    {
+        public static readonly Guid Guid = new Guid("6f1d2b61-d5a0-11cf-bfc7-444553540000");
+
+        public AttachedJoystick()
+        {
+            Joystick.Attach(new DeviceInstance(Guid, "Test stick"));
+        }
     }
 
     [Collection("Shared input and overlay state")]
@@ -138,7 +150,7 @@ namespace VRKneeboard.Tests
         // event's argument types, whose System.Windows.Point is in WindowsBase (not installed).
         // Init and DxInput.Start both subscribe, so the router's tablet handlers (not on the
         // keyboard path) are detached again after Init.
-        private static void InitRouter(int kneeboards)
+        internal static void InitRouter(int kneeboards)
         {
             VrkTabletRouter.Init(kneeboards);
             foreach (EventInfo ev in typeof(VrkTabletManager).GetEvents(BindingFlags.Public | BindingFlags.Static))
@@ -156,6 +168,42 @@ namespace VRKneeboard.Tests
             foreach (VROverlay o in overlays)
             {
                 o.StopOverlay();
+            }
+        }
+    }
+
+    [Collection("Shared input and overlay state")]
+    public class JoystickRoutingTests
+    {
+        [Fact]
+        public void HatReleasesTheDirectionItLeaves()
+        {
+            KeyboardRoutingTests.InitRouter(1);
+            var kb = new DummyVROverlay();
+            var got = new BlockingCollection<InputFunctionEventArgs>();
+            VrkTabletRouter.GetEventHelper(1).Function += (s, e) => got.Add(e);
+            (ButtonFunction, bool) Next() => got.TryTake(out InputFunctionEventArgs e, 5000) ? (e.Function, e.IsOn) : default;
+            DxInput.Instance.JoyFunctions[DxInput.Instance.BuildJoyBtn(AttachedJoystick.Guid + ",0,0")] = ButtonFunction.PAN_UP;
+            DxInput.Instance.JoyFunctions[DxInput.Instance.BuildJoyBtn(AttachedJoystick.Guid + ",0,9000")] = ButtonFunction.PAN_RIGHT;
+            try
+            {
+                kb.StartOverlay();
+                DxInput.Instance.Start();
+
+                // Hat 0 up, then straight to right, then centred.
+                Joystick.SetPointOfViewControllers(AttachedJoystick.Guid, 0);
+                Assert.Equal((ButtonFunction.PAN_UP, true), Next());
+                Joystick.SetPointOfViewControllers(AttachedJoystick.Guid, 9000);
+                Assert.Equal((ButtonFunction.PAN_UP, false), Next());
+                Assert.Equal((ButtonFunction.PAN_RIGHT, true), Next());
+                Joystick.SetPointOfViewControllers(AttachedJoystick.Guid, -1);
+                Assert.Equal((ButtonFunction.PAN_RIGHT, false), Next());
+            }
+            finally
+            {
+                DxInput.Instance.Stop();
+                DxInput.Instance.JoyFunctions.Clear();
+                kb.StopOverlay();
             }
         }
     }

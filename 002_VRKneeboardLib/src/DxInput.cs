@@ -301,9 +301,9 @@ namespace VRKneeboardLib
 
                         JoyControllerEventArgs ja = new JoyControllerEventArgs(jp);
 
-                        // A centred hat reads -1 and counts as a release. Moving to another
-                        // direction counts as a press for the new angle, because the angle is part
-                        // of the JoyBtnPov key.
+                        // A centred hat reads -1. The angle is part of the JoyBtnPov key, so a
+                        // change presses the new direction unless the hat is now centred, and
+                        // releases the previous one unless the hat was centred.
                         if (angle >= 0)
                         {
                             JoyBtnPressed?.Invoke(this, ja);
@@ -312,9 +312,11 @@ namespace VRKneeboardLib
                                 funcdown.Add(JoyFunctions[jp]);
                             }
                         }
-                        else
+
+                        if (lpovs[pov] >= 0)
                         {
-                            JoyBtnReleased?.Invoke(this, ja);
+                            jp = new JoyBtnPov(j, pov, lpovs[pov]);
+                            JoyBtnReleased?.Invoke(this, new JoyControllerEventArgs(jp));
                             if (JoyFunctions.ContainsKey(jp))
                             {
                                 funcup.Add(JoyFunctions[jp]);

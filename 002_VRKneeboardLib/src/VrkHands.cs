@@ -99,7 +99,6 @@ namespace VRKneeboardLib {
             shmdata.HandLeft_PositionZ = result.Z;
 
             Vector3.Transform(ref handsdata.LeftHandVel, ref headOri, out result);
-            Vector3.Add(ref result, ref headPos, out result);
             shmdata.HandLeft_VelX = result.X;
             shmdata.HandLeft_VelY = result.Y;
             shmdata.HandLeft_VelZ = result.Z;
@@ -144,7 +143,6 @@ namespace VRKneeboardLib {
             shmdata.HandRight_PositionZ = result.Z;
 
             Vector3.Transform(ref handsdata.RightHandVel, ref headOri, out result);
-            Vector3.Add(ref result, ref headPos, out result);
             shmdata.HandRight_VelX = result.X;
             shmdata.HandRight_VelY = result.Y;
             shmdata.HandRight_VelZ = result.Z;

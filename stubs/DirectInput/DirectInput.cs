@@ -1,5 +1,5 @@
-// Stand-in for SharpDX.DirectInput: the DirectInput entry point. No real device is read, and no
-// game controller is ever listed.
+// Stand-in for SharpDX.DirectInput: the DirectInput entry point. No real device is read, and the
+// only game controllers listed are those a test attaches with Joystick.Attach.
 using System;
 using System.Collections.Generic;
 
@@ -28,11 +28,11 @@ namespace SharpDX.DirectInput
     public class DirectInput : IDisposable
     {
         /// <summary>
-        /// No game controller is attached to the stand-in, so the list is always empty.
+        /// Lists the game controllers attached now; with none attached the list is empty.
         /// </summary>
         public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags)
         {
-            return new List<DeviceInstance>();
+            return Joystick.AttachedDevices();
         }
 
         public void Dispose()

@@ -1,6 +1,9 @@
-// Stand-in for SharpDX.DirectInput: a game controller. No real device is read: every button reads
-// released and every hat reads centred.
+// Stand-in for SharpDX.DirectInput: a game controller. No real device is read: the controllers are
+// those a test attaches with Joystick.Attach; every button reads released and every hat reads
+// centred unless a test sets it with Joystick.SetPointOfViewControllers.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace SharpDX.DirectInput
 {
@@ -9,18 +12,80 @@ namespace SharpDX.DirectInput
     /// </summary>
     public class Joystick : Device
     {
+        private static readonly object StatesSync = new object();
+        private static readonly List<DeviceInstance> Attached = new List<DeviceInstance>();
+        private static readonly Dictionary<Guid, int[]> Hats = new Dictionary<Guid, int[]>();
+        private static readonly List<Joystick> Instances = new List<Joystick>();
+
         /// <summary>
-        /// Any GUID is accepted. The name is built from the GUID, so two instances made from the
-        /// same GUID carry the same name.
+        /// Throws for a GUID that <see cref="DirectInput.GetDevices"/> does not list, as the real
+        /// library fails for a device that is not attached.
         /// </summary>
         public Joystick(DirectInput directInput, Guid instanceGuid)
-            : base(new DeviceInstance(instanceGuid, "Joystick " + instanceGuid))
+            : base(directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AllDevices)
+                .FirstOrDefault(d => d.InstanceGuid == instanceGuid)
+                ?? throw new ArgumentException("No game controller is attached with GUID " + instanceGuid))
         {
+            lock (StatesSync)
+            {
+                Instances.Add(this);
+            }
         }
 
+        /// <summary>
+        /// Test hook: attaches a game controller, which GetDevices lists from then on.
+        /// </summary>
+        public static void Attach(DeviceInstance device)
+        {
+            lock (StatesSync)
+            {
+                Attached.Add(device);
+            }
+        }
+
+        /// <summary>
+        /// Test hook: sets the angles of the controller's hats from hat 0 on; hats not given read
+        /// centred. Every acquired instance of that controller signals the handle given to its
+        /// SetNotification.
+        /// </summary>
+        public static void SetPointOfViewControllers(Guid instanceGuid, params int[] angles)
+        {
+            Joystick[] joysticks;
+            lock (StatesSync)
+            {
+                Hats[instanceGuid] = (int[])angles.Clone();
+                joysticks = Instances.Where(j => j.Information.InstanceGuid == instanceGuid).ToArray();
+            }
+
+            foreach (Joystick joystick in joysticks)
+            {
+                joystick.Notify();
+            }
+        }
+
+        internal static IList<DeviceInstance> AttachedDevices()
+        {
+            lock (StatesSync)
+            {
+                return new List<DeviceInstance>(Attached);
+            }
+        }
+
+        /// <summary>
+        /// Each call returns a new state with the hat angles set now.
+        /// </summary>
         public JoystickState GetCurrentState()
         {
-            return new JoystickState();
+            JoystickState state = new JoystickState();
+            lock (StatesSync)
+            {
+                if (Hats.TryGetValue(Information.InstanceGuid, out int[] angles))
+                {
+                    Array.Copy(angles, state.PointOfViewControllers, Math.Min(angles.Length, state.PointOfViewControllers.Length));
+                }
+            }
+
+            return state;
         }
     }
 
