@@ -70,10 +70,7 @@ namespace VRKneeboardLib.Controls
                     return null;
                 }
 
-                var xfPt = targetCtrl.RenderTransform.Inverse.Transform(new Point(pt.X, pt.Y));
-                xfPt.X -= -p0.X;
-                xfPt.Y -= p0.Y;
-                return pt;
+                return refCtrl.TranslatePoint(pt, targetCtrl);
             }
 
             /// <summary>

@@ -118,11 +118,16 @@ namespace VRKneeboardLib.Controls
 						_selectedPageIndex = _selectingPageIndex;
 						await ActivatePage(Pages[_selectedPageIndex]);
 						// A bookmark selection sets BookmarkSwitching first, so switching to its
-						// page keeps that tab selected. Any other page change clears the bookmark
+						// page keeps that tab selected and then applies its scale, which
+						// ActivatePage has reset. Any other page change clears the bookmark
 						// selection.
 						if (!BookmarkSwitching)
 						{
 							Bookmarks.SelectedIndex = -1;
+						}
+						else if (Bookmarks.SelectedItem is BookmarkTabItem bm)
+						{
+							SetScale(bm.Bookmark.Scale);
 						}
 						UpdatePageNumber();
 						BookmarkSwitching = false;
@@ -218,6 +223,13 @@ namespace VRKneeboardLib.Controls
 				});
 			}
 			
+			// The presets take their colours in the XAML and their pen sizes here.
+			int[] sizes = { Stroke1_Size, Stroke2_Size, Stroke3_Size, Stroke4_Size };
+			for (int i = 0; i < sizes.Length; i++)
+			{
+				var attributes = (DrawingAttributes)lbDrawingAttributes.Items[i];
+				attributes.Width = attributes.Height = sizes[i];
+			}
 			lbDrawingAttributes.SelectedIndex = 0;
 
 			this.Loaded += NotesControl_Loaded;
@@ -450,7 +462,12 @@ namespace VRKneeboardLib.Controls
 			var bm = newVal as BookmarkTabItem;
 			BookmarkSwitching = true;
 			SelectedPageIndex = bm.Bookmark.Page;
-			SetScale(bm.Bookmark.Scale);
+			// On the current page no switch is pending, so the scale is applied here.
+			if (bm.Bookmark.Page == SelectedPageIndex)
+			{
+				SetScale(bm.Bookmark.Scale);
+				BookmarkSwitching = false;
+			}
 		}
 
 		private void DrawingCanvas_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
@@ -615,10 +632,7 @@ namespace VRKneeboardLib.Controls
 
 		private void LbDrawingAttributes_Selected(object sender, System.Windows.RoutedEventArgs e)
 		{
-			if (SelectedPage != null)
-			{
-				this.DrawingCanvas.DefaultDrawingAttributes = (DrawingAttributes)this.lbDrawingAttributes.SelectedItem;
-			}
+			this.DrawingCanvas.DefaultDrawingAttributes = (DrawingAttributes)this.lbDrawingAttributes.SelectedItem;
 		}
 
 		private void ClearPageStrokes_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -975,6 +975,8 @@ namespace VRKneeboardLib.Controls
 
         public object[] DetachPages()
         {
+            // The TextBox holds the current page's text until the page is deactivated.
+            UpdatePageContent(SelectedPage);
             object[] dp = Pages.ToArray();
             object[] ret = dp;
             Pages.Clear();
