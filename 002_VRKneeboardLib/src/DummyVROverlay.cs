@@ -42,6 +42,15 @@ namespace VRKneeboardLib
         {
         }
 
+        protected override void UpdateFocus(bool focused)
+        {
+        }
+
+        protected override bool UpdateWidth(float width)
+        {
+            return true;
+        }
+
         protected override bool UpdateTransformInt(Vector3 pos, Quaternion rot)
         {
             return true;

@@ -28,9 +28,6 @@ namespace VRKneeboardLib
         private static Thread _OvlThread = null;
         private static bool _QuitOvlThread;
 
-        private bool _lastFocused, _lastVisible;
-        private DateTime? _lastDefaultTransition;
-
         private delegate bool ShmUpdate(ref ShmStruct data);
         private delegate void KbUpdate(ref ShmKbStruct kb);
 
@@ -144,7 +141,7 @@ namespace VRKneeboardLib
             }
         }
 
-        private void UpdateFocus(bool focused)
+        protected override void UpdateFocus(bool focused)
         {
             float width = focused ? FocusedWidth : DefaultWidth;
             float alpha = focused ? FocusedAlpha : DefaultAlpha;
@@ -157,12 +154,9 @@ namespace VRKneeboardLib
             IsFocusedSizeActive = focused;
         }
 
-        private bool UpdateIsFocused(ref Vector3 hmdPos, ref Vector3 hmdDir)
+        protected override bool UpdateWidth(float width)
         {
-            bool isVisible = RayHitsOverlay(hmdDir, hmdPos);
-
-            IsFocused = isVisible;
-            return isVisible;
+            return UpdateBlock((ref ShmKbStruct kb) => kb.VRKWidth = width);
         }
 
         protected override bool UpdateTransformInt(Vector3 pos, Quaternion rot)
@@ -390,58 +384,7 @@ namespace VRKneeboardLib
                         if (overlay == null)
                             continue;
 
-                        bool newVisible = overlay.Visible;
-
-                        var now = DateTime.Now;
-                        if (newVisible)
-                        {
-                            bool isFocused = false;
-                            switch (overlay.SizeMode)
-                            {
-                                case VrOverlaySizeMode.FORCED_UNFOCUSED:
-                                    isFocused = false;
-                                    break;
-                                case VrOverlaySizeMode.FORCED_FOCUSED:
-                                    isFocused = true;
-                                    break;
-                                default:
-                                    isFocused = overlay.UpdateIsFocused(ref hmdPos, ref hmdDir);
-                                    break;
-                            }
-                            if (overlay._lastFocused != isFocused || overlay._lastVisible != newVisible)
-                            {
-                                // Losing focus shrinks the page only after DefaultFocusDelay
-                                // seconds; until then it stays focused.
-                                if (!isFocused)
-                                {
-                                    if (!overlay._lastDefaultTransition.HasValue)
-                                    {
-                                        overlay._lastDefaultTransition = now;
-                                    }
-                                    if ((now - overlay._lastDefaultTransition.Value).TotalSeconds >= overlay.DefaultFocusDelay)
-                                    {
-                                        overlay.UpdateFocus(isFocused);
-                                    }
-                                    else
-                                    {
-                                        isFocused = true;
-                                    }
-                                }
-                                else
-                                {
-                                    overlay.UpdateFocus(isFocused);
-                                    overlay._lastDefaultTransition = null;
-                                }
-                            }
-                            overlay._lastFocused = isFocused;
-                        }
-                        else if (overlay._lastVisible != newVisible)
-                        {
-                            // A page hidden through Visible is shrunk to zero width; its block
-                            // stays enabled.
-                            overlay.UpdateBlock((ref ShmKbStruct kb) => kb.VRKWidth = 0);
-                        }
-                        overlay._lastVisible = newVisible;
+                        overlay.UpdateFocusState(ref hmdPos, ref hmdDir);
 
                         if (hasPos)
                         {

@@ -38,8 +38,6 @@ namespace VRKneeboardLib
         private bool _textureUpdated;
         private Texture2D _texture;
         private Device _d3dDevice { get; }
-        private bool _lastFocused, _lastVisible;
-        private DateTime? _lastDefaultTransition;
 
         /// <summary>
         /// Holds the managed id of the overlay thread. CheckThread compares against it so texture
@@ -212,7 +210,7 @@ namespace VRKneeboardLib
             }
         }
 
-        private void UpdateFocus(bool focused)
+        protected override void UpdateFocus(bool focused)
         {
             if (focused)
             {
@@ -226,14 +224,6 @@ namespace VRKneeboardLib
             }
 
             IsFocusedSizeActive = focused;
-        }
-
-        private bool UpdateIsFocused(ref Vector3 hmdPos, ref Vector3 hmdDir)
-        {
-            bool isVisible = RayHitsOverlay(hmdDir, hmdPos);
-
-            IsFocused = isVisible;
-            return isVisible;
         }
 
         protected override bool UpdateTransformInt(Vector3 pos, Quaternion rot)
@@ -258,7 +248,7 @@ namespace VRKneeboardLib
             return true;
         }
 
-        private bool UpdateWidth(float width)
+        protected override bool UpdateWidth(float width)
         {
             EVROverlayError oError = OpenVR.Overlay.SetOverlayWidthInMeters(_overlayHandle, width);
             if (oError != EVROverlayError.None)
@@ -522,69 +512,10 @@ namespace VRKneeboardLib
 
                         overlay.Present();
 
-                        bool newVisible = overlay.Visible;
-
-                        var now = DateTime.Now;
                         if (overlay._overlayHandle != 0 &&
                             OpenVR.Overlay.IsOverlayVisible(overlay._overlayHandle))
                         {
-                            if (newVisible)
-                            {
-                                bool isFocused = false;
-                                switch (overlay.SizeMode)
-                                {
-                                    case VrOverlaySizeMode.FORCED_UNFOCUSED:
-                                        isFocused = false;
-                                        break;
-                                    case VrOverlaySizeMode.FORCED_FOCUSED:
-                                        isFocused = true;
-                                        break;
-                                    default:
-                                        isFocused = overlay.UpdateIsFocused(ref hmdPos, ref hmdDir);
-                                        break;
-                                }
-                                // Focus changes are acted on only when focus or visibility differ
-                                // from the last pass.
-                                if (overlay._lastFocused != isFocused || overlay._lastVisible != newVisible)
-                                {
-                                    // Losing focus starts a timer. Until DefaultFocusDelay seconds
-                                    // have passed, isFocused is forced back to true. _lastFocused
-                                    // then stays true and the check repeats every pass until the
-                                    // delay ends. With a delay of 1.5 s and passes about 16 ms
-                                    // apart, the page shrinks roughly 94 passes after the gaze
-                                    // leaves.
-                                    if (!isFocused)
-                                    {
-                                        if (!overlay._lastDefaultTransition.HasValue)
-                                        {
-                                            overlay._lastDefaultTransition = now;
-                                        }
-                                        if ((now - overlay._lastDefaultTransition.Value).TotalSeconds >= overlay.DefaultFocusDelay)
-                                        {
-                                            overlay.UpdateFocus(isFocused);
-                                        }
-                                        else
-                                        {
-                                            isFocused = true;
-                                        }
-                                    }
-                                    else
-                                    {
-                                        // Regaining focus enlarges at once and clears the timer,
-                                        // so the next loss of focus waits the full delay again.
-                                        overlay.UpdateFocus(isFocused);
-                                        overlay._lastDefaultTransition = null;
-                                    }
-                                }
-                                overlay._lastFocused = isFocused;
-                            }
-                            else if (overlay._lastVisible != newVisible)
-                            {
-                                // A page hidden through Visible is shrunk to zero width rather
-                                // than hidden in OpenVR. It keeps its handle and texture.
-                                overlay.UpdateWidth(0);
-                            }
-                            overlay._lastVisible = newVisible;
+                            overlay.UpdateFocusState(ref hmdPos, ref hmdDir);
                         }
 
                         if (hasPos)

@@ -427,6 +427,89 @@ namespace VRKneeboardLib
 
         public abstract void Recenter();
 
+        protected bool _lastFocused, _lastVisible;
+        protected DateTime? _lastDefaultTransition;
+
+        protected abstract void UpdateFocus(bool focused);
+        protected abstract bool UpdateWidth(float width);
+
+        private bool UpdateIsFocused(ref OpenTK.Vector3 hmdPos, ref OpenTK.Vector3 hmdDir)
+        {
+            bool isVisible = RayHitsOverlay(hmdDir, hmdPos);
+
+            IsFocused = isVisible;
+            return isVisible;
+        }
+
+        /// <summary>
+        /// One pass of the overlay thread over this overlay: the focused or default size follows
+        /// the gaze, and a page hidden through Visible is shrunk.
+        /// </summary>
+        protected internal void UpdateFocusState(ref OpenTK.Vector3 hmdPos, ref OpenTK.Vector3 hmdDir)
+        {
+            bool newVisible = Visible;
+
+            var now = DateTime.Now;
+            if (newVisible)
+            {
+                bool isFocused = false;
+                switch (SizeMode)
+                {
+                    case VrOverlaySizeMode.FORCED_UNFOCUSED:
+                        isFocused = false;
+                        break;
+                    case VrOverlaySizeMode.FORCED_FOCUSED:
+                        isFocused = true;
+                        break;
+                    default:
+                        isFocused = UpdateIsFocused(ref hmdPos, ref hmdDir);
+                        break;
+                }
+                // Focus changes are acted on only when focus or visibility differ
+                // from the last pass.
+                if (_lastFocused != isFocused || _lastVisible != newVisible)
+                {
+                    // Losing focus starts a timer. Until DefaultFocusDelay seconds
+                    // have passed, isFocused is forced back to true. _lastFocused
+                    // then stays true and the check repeats every pass until the
+                    // delay ends. With a delay of 1.5 s and passes about 16 ms
+                    // apart, the page shrinks roughly 94 passes after the gaze
+                    // leaves.
+                    if (!isFocused)
+                    {
+                        if (!_lastDefaultTransition.HasValue)
+                        {
+                            _lastDefaultTransition = now;
+                        }
+                        if ((now - _lastDefaultTransition.Value).TotalSeconds >= DefaultFocusDelay)
+                        {
+                            UpdateFocus(isFocused);
+                        }
+                        else
+                        {
+                            isFocused = true;
+                        }
+                    }
+                    else
+                    {
+                        // Regaining focus enlarges at once and clears the timer,
+                        // so the next loss of focus waits the full delay again.
+                        UpdateFocus(isFocused);
+                        _lastDefaultTransition = null;
+                    }
+                }
+                _lastFocused = isFocused;
+            }
+            else if (_lastVisible != newVisible)
+            {
+                // A page hidden through Visible is shrunk to zero width rather
+                // than hidden in VR: OpenVR keeps its handle and texture, the
+                // Oculus block stays enabled.
+                UpdateWidth(0);
+            }
+            _lastVisible = newVisible;
+        }
+
         /// <summary>
         /// Apply color tranformation based on current values.
         /// </summary>
