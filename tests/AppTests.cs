@@ -25,6 +25,16 @@ namespace VRKneeboard.Tests
             File.WriteAllText(Path.Combine(profiles, "Legacy.vrkprof"),
                 "{ \"VR_Roll\": 10, \"VR_Pitch\": 20, \"VR_Yaw\": 30, \"SuperSampling\": 2, \"UcLogicRotation\": 180 }");
             File.WriteAllText(Path.Combine(profiles, "Saved.vrkprof"), "{}");
+
+            // The legacy settings file that VrkProfile.FromConfig imports.
+            string config = Path.Combine(home, "AppData", "Local", "VRKneeboard", "VRKneeboard.exe_StrongName_test", "1.0.0.0");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "user.config"),
+                "<configuration><userSettings><VRKneeboard.Properties.Settings>" +
+                "<setting name=\"VR_Roll\"><value>10</value></setting>" +
+                "<setting name=\"VR_Pitch\"><value>20</value></setting>" +
+                "<setting name=\"VR_Yaw\"><value>30</value></setting>" +
+                "</VRKneeboard.Properties.Settings></userSettings></configuration>");
         }
     }
 
@@ -56,6 +66,14 @@ namespace VRKneeboard.Tests
             Assert.Equal(20, p.SuperSampling);
             Assert.Equal(180, p.Tablet_Rotation);
             // The angles are negated and passed as (pitch, yaw, roll).
+            AssertRotation(VrkProfile.FromPitchYawRoll(Rad(-20f), Rad(-30f), Rad(-10f)), p);
+        }
+
+        [Fact]
+        public void LegacyConfigImportKeepsPanelRotation()
+        {
+            VrkProfile p = VrkProfile.FromConfig();
+
             AssertRotation(VrkProfile.FromPitchYawRoll(Rad(-20f), Rad(-30f), Rad(-10f)), p);
         }
 

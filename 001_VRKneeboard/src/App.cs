@@ -87,7 +87,7 @@ namespace VRKneeboard {
             Logger.Info($"Application Args: {sb}");
             // Options are read left to right. A graphics API option such as --dx12 only affects
             // --startovr if it comes before it, because the API is passed at the moment --startovr
-            // is handled.
+            // is handled. --startovr or --profile with no value after it is an unrecognized option.
             for (int i = 0; i < e.Args.Length; ++i) {
                 var arg = e.Args[i];
                 if (arg.Equals("--debug")) {
@@ -106,7 +106,7 @@ namespace VRKneeboard {
                 else if (arg.Equals("--vk")) {
                     api3D = Api3D.VK;
                 }
-                else if (arg.Equals("--startovr")) {
+                else if (arg.Equals("--startovr") && i + 1 < e.Args.Length) {
                     startOVR = true;
                     ++i;
                     ForceOculusMode = true;
@@ -126,7 +126,7 @@ namespace VRKneeboard {
                     }
                     Logger.Warn("Debugger attached");
                 }
-                else if (arg.Equals("--profile")) {
+                else if (arg.Equals("--profile") && i + 1 < e.Args.Length) {
                     ++i;
                     var prof = e.Args[i];
                     Logger.Info($"Profile selected: {prof}");
@@ -143,7 +143,7 @@ namespace VRKneeboard {
 
             Logger.Debug("Debug Enabled");
 
-            // Failures here are logged and startup carries on.
+            // Failures here are logged and startup carries on, unless no profile was loaded.
             try {
                 VrkTabletManager.Init();
 
@@ -219,6 +219,12 @@ namespace VRKneeboard {
             } 
             catch(Exception ex) {
                 Logger.Error("Something bad happened in profile initialization", ex);
+                if (VRKCurProfile == null) {
+                    MessageBox.Show($"Profile loading error: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    Shutdown(1);
+                    StartupUri = null;
+                    return;
+                }
             }
 
             // Upgrade carries user settings over from the previous application version. The flag

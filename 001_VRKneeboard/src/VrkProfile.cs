@@ -60,9 +60,8 @@ namespace VRKneeboard
 			profilesWatcher.Deleted += ProfileWatcher_Deleted;
 			profilesWatcher.Renamed += ProfileWatcher_Renamed;
 
-			// Every file in the folder is listed, not just *.vrkprof, so any other file also shows
-			// up as a profile name without its extension.
-			var files = Directory.GetFiles(ProfilesPath);
+			// Only *.vrkprof files are listed, each as a profile name without its extension.
+			var files = Directory.GetFiles(ProfilesPath, "*.vrkprof");
 			foreach (var f in files)
 			{
 				var pn = System.IO.Path.GetFileNameWithoutExtension(f);
@@ -752,7 +751,8 @@ namespace VRKneeboard
 			// Every binding is assigned to the first tablet reported by VrkTabletManager. With no
 			// tablet connected this throws ProfileUpgradeException out of the constructor or Save.
 			// In that case nothing is removed, so the upgrade is tried again next time.
-			if(ContainsKey("StylusBtn1Function"))
+			if(new[] { "StylusBtn1Function", "StylusBtn2Function", "ExtBtn0Function", "ExtBtn1Function", "ExtBtn2Function",
+				"ExtBtn3Function", "ExtBtn4Function", "ExtBtn5Function", "ExtBtn6Function", "ExtBtn7Function" }.Any(ContainsKey))
 			{
 				// UPGRADE FROM OLD...
 				var inpConf = (JObject)JsonConvert.DeserializeObject(InputConfig);
@@ -778,53 +778,54 @@ namespace VRKneeboard
 				string tidstr = tid[0].TabletId;
 
 				// An old key is removed only if its binding was stored or was 0 (disabled). If a
-				// binding fails, its key stays and the whole upgrade runs again on the next call.
+				// binding fails, its key stays and the whole upgrade runs again on the next call,
+				// where a key removed before reads as 0.
 				// Button numbers follow the key names: stylus buttons 1–2 with isTablet false, and
 				// tablet buttons 0–7 with isTablet true.
-				if(AddPenTabletJObject(penTabBindings, tidstr, 1, false, (int)this["StylusBtn1Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 1, false, ((int?)this["StylusBtn1Function"] ?? 0)))
 				{
 					Remove("StylusBtn1Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 2, false, (int)this["StylusBtn2Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 2, false, ((int?)this["StylusBtn2Function"] ?? 0)))
 				{
 					Remove("StylusBtn2Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 0, true, (int)this["ExtBtn0Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 0, true, ((int?)this["ExtBtn0Function"] ?? 0)))
 				{
 					Remove("ExtBtn0Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 1, true, (int)this["ExtBtn1Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 1, true, ((int?)this["ExtBtn1Function"] ?? 0)))
 				{
 					Remove("ExtBtn1Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 2, true, (int)this["ExtBtn2Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 2, true, ((int?)this["ExtBtn2Function"] ?? 0)))
 				{
 					Remove("ExtBtn2Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 3, true, (int)this["ExtBtn3Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 3, true, ((int?)this["ExtBtn3Function"] ?? 0)))
 				{
 					Remove("ExtBtn3Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 4, true, (int)this["ExtBtn4Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 4, true, ((int?)this["ExtBtn4Function"] ?? 0)))
 				{
 					Remove("ExtBtn4Function");
 				}
 
-				if(AddPenTabletJObject(penTabBindings, tidstr, 5, true, (int)this["ExtBtn5Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 5, true, ((int?)this["ExtBtn5Function"] ?? 0)))
 				{
 					Remove("ExtBtn5Function");
 				}
-				if(AddPenTabletJObject(penTabBindings, tidstr, 6, true, (int)this["ExtBtn6Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 6, true, ((int?)this["ExtBtn6Function"] ?? 0)))
 				{
 					Remove("ExtBtn6Function");
 				}
-				if(AddPenTabletJObject(penTabBindings, tidstr, 7, true, (int)this["ExtBtn7Function"]))
+				if(AddPenTabletJObject(penTabBindings, tidstr, 7, true, ((int?)this["ExtBtn7Function"] ?? 0)))
 				{
 					Remove("ExtBtn7Function");
 				}
@@ -1045,7 +1046,7 @@ namespace VRKneeboard
 						// only when it directly follows a value element. The setting element's
 						// name attribute supplies the key, so a later duplicate name overwrites an
 						// earlier one.
-						var confReader = XmlReader.Create(System.IO.Path.Combine(bestVerDir, "user.config"));
+						using var confReader = XmlReader.Create(System.IO.Path.Combine(bestVerDir, "user.config"));
 						string curF = null;
 						bool hasVal = true;
 
@@ -1084,8 +1085,8 @@ namespace VRKneeboard
 
 
 			// The profile is built with its defaults first and then overwritten with the imported
-			// values. Because VR_Roll/Pitch/Yaw are added after the constructor has already set
-			// the default rotation, the Euler migration will not apply to this object.
+			// values. VR_Roll/Pitch/Yaw arrive after the constructor has already set the default
+			// rotation, so that rotation is dropped for the Euler migration to replace it.
 			var prof = new VrkProfile();
 
 			ImportFloat(prof, confVals, "NotesScaleX");
@@ -1093,6 +1094,14 @@ namespace VRKneeboard
 			ImportFloat(prof, confVals, "VR_Roll");
 			ImportFloat(prof, confVals, "VR_Pitch");
 			ImportFloat(prof, confVals, "VR_Yaw");
+			if (prof.ContainsKey("VR_Roll") && prof.ContainsKey("VR_Pitch") && prof.ContainsKey("VR_Yaw"))
+			{
+				prof.Remove(VR_RotXKey);
+				prof.Remove(VR_RotYKey);
+				prof.Remove(VR_RotZKey);
+				prof.Remove(VR_RotWKey);
+				prof.CheckAndCompleteObject();
+			}
 			ImportFloat(prof, confVals, "VR_Px");
 			ImportFloat(prof, confVals, "VR_Py");
 			ImportFloat(prof, confVals, "VR_Pz");
