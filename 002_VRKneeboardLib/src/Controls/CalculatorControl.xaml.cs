@@ -133,12 +133,10 @@ namespace VRKneeboardLib.Controls
         private void ButtonOpenPar_Click(object sender, RoutedEventArgs e)
         {
             // Special case: user enters (
-            // If there was an operator last, its invalid
-            // We can't allow 4+(2) because this would be interpreted as 4)(2)
-            if (_Buffer.Length > 0 && (char)_Buffer.Last() != '*')
+            // After a number or ")" it means a product, so "4" followed by "(" becomes "4*(".
+            // After an operator, another "(" or the "=" of a finished expression, nothing is added.
+            if (_Buffer.Length > 0 && "+-*/(=".IndexOf(_Buffer.Last()) < 0)
             {
-                // "4" followed by "(" becomes "4*(". No extra "*" is added when the buffer is
-                // empty or already ends in "*".
                 AddToBuffer("*");
             }
 

@@ -65,7 +65,7 @@ namespace VRKneeboardLib.Controls
                 var p0 = new Point(0, 0);
                 var p1 = new Point(refCtrl.ActualWidth, refCtrl.ActualHeight);
                 // Outside? Stop
-                if (pt.X < p0.X || (pt.X >= p1.X && pt.Y < p0.Y && pt.Y >= p1.Y))
+                if (pt.X < p0.X || pt.X >= p1.X || pt.Y < p0.Y || pt.Y >= p1.Y)
                 {
                     return null;
                 }

@@ -199,6 +199,11 @@ namespace VRKneeboardLib.Controls
 
 		private Timer repTimer;
 
+		// Set on the timer thread while Repetition replays the held functions, so the replay
+		// does not add back a function that was released meanwhile.
+		[ThreadStatic]
+		private static bool repeating;
+
 		public NotesControl()
 		{
 			Transform.Children.Add(Scale);
@@ -482,17 +487,19 @@ namespace VRKneeboardLib.Controls
 		{
 			if (page == SelectedPageIndex)
 			{
+				// The queued setter runs after the RemoveAt below, when the stored index no longer
+				// names the shown page. So the shown page is deactivated here, and the stored
+				// index -1 leaves the setter only the activation of the page that replaces it.
+				DeactivatePage(Pages[page]);
+				_selectedPageIndex = -1;
 				if (page == 0)
 				{
 					if (Pages.Count == 1)
 					{
 						AddNewPage();
 					}
-					// Forcing the stored index to 1 makes the queued setter see a change to 0, so
-					// page 0 is activated again. Because the setter runs after the RemoveAt below,
-					// index 0 then refers to the former page 1, or to the blank page added when
-					// this was the only page.
-					_selectedPageIndex = 1;
+					// After the removal, index 0 refers to the former page 1, or to the blank page
+					// added when this was the only page.
 					SelectedPageIndex = 0;
 				}
 				else if (page == Pages.Count - 1)
@@ -503,7 +510,7 @@ namespace VRKneeboardLib.Controls
 				}
 				else
 				{
-					SelectedPageIndex--;
+					SelectedPageIndex = page - 1;
 				}
 			}
 			else if(page < SelectedPageIndex)
@@ -621,6 +628,18 @@ namespace VRKneeboardLib.Controls
 			else
 			{
 				Pages.Insert(pos, pageObj);
+				// The shown page and the bookmarks at or after pos move up one place.
+				if (pos <= _selectedPageIndex)
+				{
+					_selectedPageIndex++;
+				}
+				foreach (var item in Bookmarks.Items)
+				{
+					if (item is BookmarkTabItem bm && bm.Bookmark.Page >= pos)
+					{
+						bm.Bookmark.Page++;
+					}
+				}
 			}
 			PageAdded?.Invoke(this, new PageAddedEventArgs(PanelGuid, pos));
 			if(SelectedPageIndex < 0)
@@ -679,6 +698,9 @@ namespace VRKneeboardLib.Controls
 			{
 				return;
 			}
+			// Activate and ActivatePage both attach; removing first keeps one subscription, which
+			// DetachPenTablet removes.
+			DetachPenTablet();
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusMove += PenTablet_StylusMove;
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusInAirMove += PenTablet_StylusMove;
 			VrkTabletRouter.GetEventHelper(KneeboardId).StylusLeave += PenTablet_StylusLeave;
@@ -864,6 +886,7 @@ namespace VRKneeboardLib.Controls
 				}
 				catch (Exception ex)
 				{
+					Logger.Error(ex);
 				}
 			}));
 		}
@@ -895,6 +918,7 @@ namespace VRKneeboardLib.Controls
 					}
 					catch (Exception ex)
 					{
+						Logger.Error(ex);
 					}
 				}
 				else
@@ -1056,11 +1080,15 @@ namespace VRKneeboardLib.Controls
 				obj.Strokes = new StrokeCollection(stream);
 				if (page == this.SelectedPageIndex)
 				{
+					// The StrokesChanged handler moves with the collection, so later drawing on
+					// this page is still reported.
+					this.DrawingCanvas.Strokes.StrokesChanged -= Strokes_StrokesChanged;
 					this.DrawingCanvas.Strokes = obj.Strokes;
+					this.DrawingCanvas.Strokes.StrokesChanged += Strokes_StrokesChanged;
 				}
 			}
 
-			ContentChanged?.Invoke(this, new ContentChangedEventArgs(PanelGuid, SelectedPageIndex));
+			ContentChanged?.Invoke(this, new ContentChangedEventArgs(PanelGuid, page));
 		}
 
 		public void SetRawPoints(int page, StylusPoint[] points, RawStrokeMode mode)
@@ -1217,7 +1245,7 @@ namespace VRKneeboardLib.Controls
 			{
 				if (on)
 				{
-					if (!repeatingFunctions.ContainsKey(fun))
+					if (!repeating && !repeatingFunctions.ContainsKey(fun))
 					{ repeatingFunctions[fun] = true; }
 				}
 				else
@@ -1250,10 +1278,12 @@ namespace VRKneeboardLib.Controls
 				funs = repeatingFunctions.Keys.ToArray();
 			}
 
+			repeating = true;
 			foreach(var i in funs)
 			{
 				ProcessFunction(i, true);
 			}
+			repeating = false;
 
 			lock(repeatingFunctions)
 			{
@@ -1332,7 +1362,7 @@ namespace VRKneeboardLib.Controls
 						break;
 
 					case ApplicationGesture.ScratchOut:
-						if (result.RecognitionConfidence >= RecognitionConfidence.Intermediate)
+						if (result.RecognitionConfidence <= RecognitionConfidence.Intermediate)
 						{
 							var hit = DrawingCanvas.Strokes.HitTest(e.Strokes.GetBounds(), 10);
 							if (hit.Count > 0)
@@ -1471,8 +1501,11 @@ namespace VRKneeboardLib.Controls
 
 		public object[] DetachPages()
 		{
-			// One blank page is left behind so the control never runs with an empty list.
-			// AttachPages only appends and selects nothing.
+			// The shown page takes back the canvas strokes before it leaves, and the stored index
+			// -1 lets AddNewPage select and show the blank page that is left behind, so the
+			// control never runs with an empty list. AttachPages only appends and selects nothing.
+			DeactivatePage(SelectedPage);
+			_selectedPageIndex = -1;
 			var pages = Pages.ToArray();
 			var ret = pages;
 			Pages.Clear();

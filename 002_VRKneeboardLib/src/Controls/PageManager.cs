@@ -349,12 +349,18 @@ namespace VRKneeboardLib.Controls
 
         /// <summary>
         /// async void: callers cannot await completion. CreateNew throws if the file already
-        /// exists.
+        /// exists. When the page cannot be rendered, GetImage has logged why and no file is
+        /// written.
         /// </summary>
         public async void SaveImage(string path, int w, int h)
         {
             var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(await GetImage(w, h)));
+            var image = await GetImage(w, h);
+            if ( image == null )
+            {
+                return;
+            }
+            encoder.Frames.Add(BitmapFrame.Create(image));
             using ( var filestream = new FileStream(path, FileMode.CreateNew) )
             {
                 encoder.Save(filestream);

@@ -33,7 +33,7 @@ namespace VRKneeboardLib.Controls
         public event RawInputChangedHandler RawInputChanged;
 
         public static readonly DependencyProperty FitToCurveProperty = DependencyProperty.Register("FitToCurve",
-            typeof(bool), typeof(VrkInkCanvas), new FrameworkPropertyMetadata(true));
+            typeof(bool), typeof(VrkInkCanvas), new FrameworkPropertyMetadata(true, FitToCurvePropertyChanged));
 
         public bool FitToCurve
         {
@@ -41,10 +41,15 @@ namespace VRKneeboardLib.Controls
             set
             {
                 SetValue(FitToCurveProperty, value);
-                // The renderer's attributes are set only through this setter, so setting the
-                // property by binding or style bypasses it and leaves the renderer unchanged.
+                // A binding or style bypasses this setter; FitToCurvePropertyChanged then updates
+                // the renderer's attributes.
                 DynamicRenderer.DrawingAttributes.FitToCurve = value;
             }
+        }
+
+        private static void FitToCurvePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((VrkInkCanvas)d).DynamicRenderer.DrawingAttributes.FitToCurve = (bool)e.NewValue;
         }
 
         public VrkInkCanvas()
@@ -178,9 +183,10 @@ namespace VRKneeboardLib.Controls
                             }
                             else
                             {
-                                // Uses the renderer's attributes, so FitToCurve applies to the
-                                // committed stroke but not to the preview.
-                                Stroke stroke = new Stroke(winTabPoints) {DrawingAttributes = DynamicRenderer.DrawingAttributes};
+                                // Uses a copy of the renderer's attributes, so FitToCurve applies to
+                                // the committed stroke but not to the preview, and later changes to
+                                // the renderer leave committed strokes as drawn.
+                                Stroke stroke = new Stroke(winTabPoints) {DrawingAttributes = DynamicRenderer.DrawingAttributes.Clone()};
                                 if (!InkPresenter.Strokes.Contains(stroke))
                                     InkPresenter.Strokes.Add(stroke);
 

@@ -146,6 +146,10 @@ namespace VRKneeboardLib.Controls
         private static readonly ILog Logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private readonly Dictionary<ButtonFunction, bool> repeatingFunctions = new Dictionary<ButtonFunction, bool>();
         private Timer repTimer;
+        // Set on the timer thread while Repetition replays the held functions, so the replay
+        // does not add back a function that was released meanwhile.
+        [ThreadStatic]
+        private static bool repeating;
 
         public TextNotesControl()
         {
@@ -477,6 +481,18 @@ namespace VRKneeboardLib.Controls
             else
             {
                 Pages.Insert(pos, page);
+                // The shown page and the bookmarks at or after pos move up one place.
+                if (pos <= _selectedPageIndex)
+                {
+                    _selectedPageIndex++;
+                }
+                foreach (object item in Bookmarks.Items)
+                {
+                    if (item is BookmarkTabItem bookmark && bookmark.Bookmark.Page >= pos)
+                    {
+                        bookmark.Bookmark.Page += 1;
+                    }
+                }
             }
             PageAdded?.Invoke(this, new PageAddedEventArgs(PanelGuid, pos));
             if (SelectedPageIndex < 0)
@@ -531,6 +547,9 @@ namespace VRKneeboardLib.Controls
             {
                 return;
             }
+            // Activate and ActivatePage both attach; removing first keeps one subscription, which
+            // DetachPenTablet removes.
+            DetachPenTablet();
             VrkTabletRouter.GetEventHelper(KneeboardId).StylusMove += PenTablet_StylusMove;
             VrkTabletRouter.GetEventHelper(KneeboardId).StylusInAirMove += PenTablet_StylusMove;
         }
@@ -601,7 +620,10 @@ namespace VRKneeboardLib.Controls
         }
         public Task LoadText(string text)
         {
-            // All pages are replaced by one page holding the text.
+            // All pages are replaced by one page holding the text. The shown page is deactivated
+            // first, and the index -1 lets AddNewPage select and show the new page.
+            DeactivatePage(SelectedPage);
+            _selectedPageIndex = -1;
             Pages.Clear();
             AddNewPage(0, text);
             // already did it
@@ -883,7 +905,7 @@ namespace VRKneeboardLib.Controls
             {
                 if (on)
                 {
-                    if (!repeatingFunctions.ContainsKey(fun))
+                    if (!repeating && !repeatingFunctions.ContainsKey(fun))
                     {
                         repeatingFunctions[fun] = true;
                     }
@@ -919,10 +941,12 @@ namespace VRKneeboardLib.Controls
             {
                 funcs = repeatingFunctions.Keys.ToArray();
             }
+            repeating = true;
             foreach (ButtonFunction fun in funcs)
             {
                 ProcessFunction(fun, true);
             }
+            repeating = false;
             lock (repeatingFunctions)
             {
                 if (repeatingFunctions.Count > 0)
@@ -976,12 +1000,13 @@ namespace VRKneeboardLib.Controls
         public object[] DetachPages()
         {
             // The TextBox holds the current page's text until the page is deactivated.
-            UpdatePageContent(SelectedPage);
+            DeactivatePage(SelectedPage);
+            _selectedPageIndex = -1;
             object[] dp = Pages.ToArray();
             object[] ret = dp;
             Pages.Clear();
-            // One blank page is left so the panel is never empty. The caller owns the returned
-            // pages.
+            // One blank page is left so the panel is never empty, and AddNewPage selects and
+            // shows it. The caller owns the returned pages.
             AddNewPage(-1, "");
             return ret;
         }
