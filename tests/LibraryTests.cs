@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using LibHands;
 using OpenTK;
@@ -93,6 +94,17 @@ namespace VRKneeboard.Tests
 
             Assert.Equal(new PenTabletButton(tabletId, button, isTablet), b);
             Assert.Equal(text, b.Serialize());
+        }
+
+        [Fact]
+        public void KeyComboFindsItsMappingInAnyKeyOrder()
+        {
+            var map = new Dictionary<KeyCombo, ButtonFunction>
+            {
+                [new KeyCombo(new[] { Key.LeftControl, Key.M })] = ButtonFunction.PAGE_DOWN,
+            };
+
+            Assert.True(map.ContainsKey(new KeyCombo(new[] { Key.M, Key.LeftControl })));
         }
 
         [Fact]

@@ -22,9 +22,13 @@ namespace VRKneeboard.Tests
     {
         public static readonly Guid Guid = new Guid("6f1d2b61-d5a0-11cf-bfc7-444553540000");
 
+        // A second stick of the same model: the same name under another GUID.
+        public static readonly Guid TwinGuid = new Guid("6f1d2b62-d5a0-11cf-bfc7-444553540000");
+
         public AttachedJoystick()
         {
             Joystick.Attach(new DeviceInstance(Guid, "Test stick"));
+            Joystick.Attach(new DeviceInstance(TwinGuid, "Test stick"));
         }
     }
 
@@ -153,6 +157,11 @@ namespace VRKneeboard.Tests
         internal static void InitRouter(int kneeboards)
         {
             VrkTabletRouter.Init(kneeboards);
+            DetachTabletManagerEvents();
+        }
+
+        internal static void DetachTabletManagerEvents()
+        {
             foreach (EventInfo ev in typeof(VrkTabletManager).GetEvents(BindingFlags.Public | BindingFlags.Static))
             {
                 typeof(VrkTabletManager).GetField(ev.Name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
@@ -175,6 +184,16 @@ namespace VRKneeboard.Tests
     [Collection("Shared input and overlay state")]
     public class JoystickRoutingTests
     {
+        [Fact]
+        public void JoyBtnPovIsOneControlOfOneStick()
+        {
+            var input = new DirectInput();
+            var stick = new Joystick(input, AttachedJoystick.Guid);
+
+            Assert.NotEqual(new JoyBtnPov(stick, 1), new JoyBtnPov(new Joystick(input, AttachedJoystick.TwinGuid), 1));
+            Assert.NotEqual(new JoyBtnPov(stick, 0, 9000), new JoyBtnPov(stick, 1, 9000));
+        }
+
         [Fact]
         public void HatReleasesTheDirectionItLeaves()
         {
@@ -204,6 +223,27 @@ namespace VRKneeboard.Tests
                 DxInput.Instance.Stop();
                 DxInput.Instance.JoyFunctions.Clear();
                 kb.StopOverlay();
+            }
+        }
+    }
+
+    [Collection("Shared input and overlay state")]
+    public class TabletRouterTests
+    {
+        [Fact]
+        public void SecondInitRoutesEachTabletEventOnce()
+        {
+            try
+            {
+                VrkTabletRouter.Init(1);
+                VrkTabletRouter.Init(2);
+
+                var field = typeof(VrkTabletManager).GetField(nameof(VrkTabletManager.StylusButtonDown), BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.Single(((Delegate)field.GetValue(null)).GetInvocationList());
+            }
+            finally
+            {
+                KeyboardRoutingTests.DetachTabletManagerEvents();
             }
         }
     }

@@ -201,10 +201,10 @@ namespace VRKneeboardLib
                 return false;
             }
 
-            // Sticks are matched by instance name, not GUID. POV entries compare only the angle,
-            // not the hat number, and a POV never equals a button with the same angle.
-            return this.Stick.Information.InstanceName.Equals(a.Stick.Information.InstanceName) &&
-                ((this.IsPov && (this.PovState == a.PovState)) || (!this.IsPov && (this.Button == a.Button)));
+            // Sticks are matched by instance GUID, so twin sticks with one name stay apart. POV
+            // entries compare the hat number and the angle, and a POV never equals a button.
+            return this.Stick.Information.InstanceGuid.Equals(a.Stick.Information.InstanceGuid) &&
+                (this.index == a.index) && (this.PovState == a.PovState);
         }
 
         /// <inheritdoc />
@@ -223,12 +223,12 @@ namespace VRKneeboardLib
 
         /// <summary>
         /// Angles are in hundredths of a degree, clockwise from up: 4500 is 45°, so each direction
-        /// covers a 90° sector centred on 0, 9000, 18000 and 27000. Exactly 31500 falls in no
-        /// branch and gives an empty string.
+        /// covers a 90° sector centred on 0, 9000, 18000 and 27000; a boundary angle such as
+        /// 31500 goes to the next direction clockwise.
         /// </summary>
         private string AngleToDir(int pov)
         {
-            if (pov > 31500 || pov < 4500)
+            if (pov >= 31500 || pov < 4500)
             {
                 return "UP";
             }
@@ -319,9 +319,8 @@ namespace VRKneeboardLib
         public override int GetHashCode()
         {
             int hashCode = -2128829675;
-            // Hashing the instance name matches Equals. Button and PovState both take part, so two
-            // POV entries Equals treats as equal but with different hats can hash differently.
-            hashCode = (hashCode * 16780201) + (this.Stick != null ? this.Stick.Information.InstanceName.GetHashCode() : 0);
+            // The instance GUID, the index and PovState: the fields that Equals compares.
+            hashCode = (hashCode * 16780201) + (this.Stick != null ? this.Stick.Information.InstanceGuid.GetHashCode() : 0);
             hashCode = (hashCode * 16780201) + this.Button;
             hashCode = (hashCode * 16780201) + this.PovState;
             return hashCode;
@@ -359,7 +358,7 @@ namespace VRKneeboardLib
     public class KeyCombo
     {
         /// <summary>
-        /// Order is kept for Serialize and GetHashCode, but Equals ignores order.
+        /// Order is kept for Serialize and ToString, but Equals and GetHashCode ignore order.
         /// </summary>
         private readonly IEnumerable<Key> _keys;
 
@@ -478,10 +477,9 @@ namespace VRKneeboardLib
         {
             int code = -2128826103;
 
-            foreach (var k in this._keys)
+            // Each distinct key once, in key order, as Equals compares: equal combos hash alike.
+            foreach (var k in this._keys.Distinct().OrderBy(x => x))
             {
-                // The hash depends on key order while Equals does not, so equal combos given in
-                // different orders can hash differently.
                 code = code * 16781957 + (int)k;
             }
 
@@ -556,9 +554,13 @@ namespace VRKneeboardLib
         /// <returns>The deserialized structure, or null if the text is invalid.</returns>
         public static KeyCombo Parse(string id)
         {
-            // An empty string splits to one empty field, fails TryParse and returns null, so an
-            // empty combo does not round-trip. Numbers that are not defined keys are still
-            // accepted.
+            // An empty string is the serialized empty combo. Numbers that are not defined keys are
+            // still accepted.
+            if (id.Length == 0)
+            {
+                return new KeyCombo();
+            }
+
             var args = id.Split(',');
             Key[] keys = new Key[args.Length];
             for (int i = 0; i < args.Length; ++i)
@@ -660,9 +662,8 @@ namespace VRKneeboardLib
                 case Key.AT:
                     return "@";
                 case Key.Colon:
-                    // Colon is shown as a comma, and both Slash and Divide show "/", so the text
-                    // is not always unique per key.
-                    return ",";
+                    // Both Slash and Divide show "/", so the text is not always unique per key.
+                    return ":";
                 case Key.Underline:
                     return "_";
                 case Key.NumberPadEnter:

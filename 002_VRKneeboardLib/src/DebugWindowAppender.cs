@@ -20,7 +20,7 @@ namespace VRKneeboardLib
         public DebugWindowAppender(int size = 1000)
         {
             Size = size;
-            events = new List<LoggingEvent>(size);
+            events = new List<LoggingEvent>(System.Math.Max(size, 0));
         }
 
         protected override void Append(LoggingEvent loggingEvent)
@@ -29,7 +29,7 @@ namespace VRKneeboardLib
             {
                 // Oldest entries are dropped first, keeping Count at most Size after the add; a Size
                 // of zero or less still leaves one event.
-                while (events.Count >= Size)
+                while (events.Count >= Size && events.Count > 0)
                 {
                     var removed = events.First();
                     events.RemoveAt(0);

@@ -435,8 +435,14 @@ namespace VRKneeboardLib
             if (disposing)
             {
                 // Stop runs first, so the devices are unacquired and the thread has ended before
-                // the DirectInput object is released.
+                // the devices and then the DirectInput object are released.
                 Stop();
+
+                keyboard.Dispose();
+                foreach (Joystick j in sticks)
+                {
+                    j.Dispose();
+                }
 
                 input.Dispose();
                 
@@ -447,9 +453,9 @@ namespace VRKneeboardLib
 
         public JoyBtnPov BuildJoyBtn(Guid guid, int btn)
         {
-            // This creates a fresh Joystick for the GUID that is never acquired or polled. It is
-            // separate from the devices in sticks.
-            Joystick joy = new Joystick(input, guid);
+            // A stick listed in sticks is reused; only a GUID not listed there gets a fresh
+            // Joystick, which is never acquired or polled.
+            Joystick joy = sticks.Find(s => s.Information.InstanceGuid == guid) ?? new Joystick(input, guid);
             return new JoyBtnPov(joy, btn);
         }
 

@@ -140,6 +140,9 @@ namespace VRKneeboardLib
             {
                 _rateCnt = 0;
 
+                // A second Start replaces the timer, so the old one is stopped first.
+                _rateTimer?.Stop();
+                _rateTimer?.Dispose();
                 _rateTimer = new Timer(1000);
                 _rateTimer.Elapsed += RatePeriodElapsed;
                 _rateTimer.Start();
@@ -161,10 +164,12 @@ namespace VRKneeboardLib
             // device. A device without a running loop is closed directly.
             foreach (var device in _devices)
             {
-                if(device._startTask != null && device._startTask.IsCompleted == false)
+                // The loop clears _startTask when it ends, so it is read once.
+                var startTask = device._startTask;
+                if(startTask != null && startTask.IsCompleted == false)
                 {
                     device._haltStartTask = true;
-                    device._startTask.Wait();
+                    startTask.Wait();
                 }
                 else
                     device.Close();
@@ -305,7 +310,17 @@ namespace VRKneeboardLib
 
                             if (UpdateDescriptor())
                             {
-                                connected = Open();
+                                // A reopen that throws leaves the device closed, and the loop
+                                // tries again.
+                                try
+                                {
+                                    connected = Open();
+                                }
+                                catch (Exception e)
+                                {
+                                    Logger.Error(e);
+                                    Close();
+                                }
                             }
 
                         } while (false == connected && _haltStartTask == false);
@@ -422,10 +437,9 @@ namespace VRKneeboardLib
             else
             {
                 bool prox = (report[1] & Descriptor.ProximityMask) != 0;
-                // V2 puts the high coordinate byte at bytes 8 and 9 and shifts it by 24, which
-                // leaves bits 16 to 23 empty.
-                UInt32 x = (UInt32)(report[2] | report[3] << 8 | report[8] << 24);
-                UInt32 y = (UInt32)(report[4] | report[5] << 8 | report[9] << 24);
+                // V2 puts the high coordinate byte, bits 16 to 23, at bytes 8 and 9.
+                UInt32 x = (UInt32)(report[2] | report[3] << 8 | report[8] << 16);
+                UInt32 y = (UInt32)(report[4] | report[5] << 8 | report[9] << 16);
                 UInt32 pressure = (UInt32)(report[6] | report[7] << 8);
                 byte buttons = (byte)(report[1] & 0x0F);
                 OnPenEvent(x, y, pressure, buttons, prox);

@@ -113,7 +113,15 @@ namespace VRKneeboardLib
                 _kbs[i] = new VrkTabletRouter.TabletEventHelper();
             }
 
-            // Each call to Init subscribes these handlers to the static manager events again.
+            // Each handler is detached before it is attached, so a second Init leaves it
+            // subscribed once.
+            VrkTabletManager.StylusButtonUp -= VrkTabletManager_StylusButtonUp;
+            VrkTabletManager.StylusButtonDown -= VrkTabletManager_StylusButtonDown;
+            VrkTabletManager.ExtButtonUp -= VrkTabletManager_ExtButtonUp;
+            VrkTabletManager.ExtButtonDown -= VrkTabletManager_ExtButtonDown;
+            VrkTabletManager.StylusInAirMove -= VrkTabletManager_StylusInAirMove;
+            VrkTabletManager.StylusMove -= VrkTabletManager_StylusMove;
+            VrkTabletManager.StylusLeave -= VrkTabletManager_StylusLeave;
             VrkTabletManager.StylusButtonUp += VrkTabletManager_StylusButtonUp;
             VrkTabletManager.StylusButtonDown += VrkTabletManager_StylusButtonDown;
             VrkTabletManager.ExtButtonUp += VrkTabletManager_ExtButtonUp;

@@ -89,6 +89,9 @@ namespace VRKneeboardLib
             if (Logger.IsDebugEnabled)
             {
                 _rateCnt = 0;
+                // A second Start replaces the timer, so the old one is stopped first.
+                _rateTimer?.Stop();
+                _rateTimer?.Dispose();
                 _rateTimer = new Timer(1000);
                 _rateTimer.Elapsed += RatePeriodElapsed;
                 _rateTimer.Start();
@@ -187,7 +190,8 @@ namespace VRKneeboardLib
             lock (_ctxLock)
             {
                 _hwndSource?.RemoveHook(_hwndHook);
-                _context.Close();
+                // No context exists until Open has built one.
+                _context?.Close();
                 _window?.Close();
                 _window = null;
                 _opened = false;
@@ -237,7 +241,7 @@ namespace VRKneeboardLib
                 else
                     _context.PktMode &= ~WTPKT.PK_BUTTONS;
 
-                _context.Open((HWND)_handle, true);
+                // Open opens the context once the hook is attached.
                 _data = new CWintabData(_context);
                 Logger.Debug($"Wintab Context created {_context.OutExtX}x{_context.OutExtY}");
             }
@@ -245,8 +249,9 @@ namespace VRKneeboardLib
 
         private void UpdateContext()
         {
-            // Does nothing until a context has been built by Open.
-            if (_context == null) return;
+            // Does nothing while the device is not open; the next Open builds the context with
+            // the new mode.
+            if (!_opened) return;
             lock (_ctxLock)
             {
                 if (RelativeButtons)
@@ -304,6 +309,7 @@ namespace VRKneeboardLib
                                 // 8 instead of bit 0, so listeners see it as a different button.
                                 if ((packet.pkStatus & 0x0010) != 0)
                                     tstatus = 0x0100;
+                                btnv = (btnv & ~tstatus) | (_btnmask & tstatus);
                                 // Hysteresis on pressure: contact is set above 1/32 of the maximum
                                 // and cleared only below 1/64, so pressure between the two keeps
                                 // the previous state. With a maximum of 8192, contact sets above

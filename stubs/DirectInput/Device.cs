@@ -1,5 +1,6 @@
 // Stand-in for SharpDX.DirectInput: the members common to the keyboard and the joystick. No real
 // device is read.
+using System;
 using System.Threading;
 
 namespace SharpDX.DirectInput
@@ -8,7 +9,7 @@ namespace SharpDX.DirectInput
     /// Acquisition and the notification handle shared by <see cref="Keyboard"/> and
     /// <see cref="Joystick"/>.
     /// </summary>
-    public abstract class Device
+    public abstract class Device : IDisposable
     {
         private readonly object sync = new object();
         private WaitHandle notification;
@@ -54,6 +55,13 @@ namespace SharpDX.DirectInput
             {
                 notification = eventHandle;
             }
+        }
+
+        /// <summary>
+        /// The stand-in holds no native device, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
