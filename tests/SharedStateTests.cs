@@ -72,6 +72,44 @@ namespace VRKneeboard.Tests
                 b.StopOverlay();
             }
         }
+
+        // Looking down -Z from the origin: one panel straight ahead at 1 m, one 3 m behind, one
+        // 3 m ahead but off to the side. AUTO_CLOSER picks the one nearest the line of sight.
+        [Fact]
+        public void AutoCloserPicksThePanelInTheLineOfSight()
+        {
+            VrSwitchMode mode = VROverlay.SwitchMode;
+            VROverlay.SwitchMode = VrSwitchMode.AUTO_CLOSER;
+            var behind = new DummyVROverlay { DefaultWidth = 0.4f, Position = new Vector3(0f, 0f, 3f) };
+            var aside = new DummyVROverlay { DefaultWidth = 0.4f, Position = new Vector3(1f, 0f, -3f) };
+            var ahead = new DummyVROverlay { DefaultWidth = 0.4f, Position = new Vector3(0f, 0f, -1f) };
+            try
+            {
+                Assert.Same(ahead, SwitchPass.Run(new Vector3(0f, 0f, -1f), behind, aside, ahead));
+            }
+            finally
+            {
+                VROverlay.SwitchMode = mode;
+                VROverlay.SetActiveOverlay(null);
+            }
+        }
+
+        // The overlay threads' switching pass over the given panels.
+        private class SwitchPass : DummyVROverlay
+        {
+            public static VROverlay Run(Vector3 hmdDir, params VROverlay[] overlays)
+            {
+                Vector3 hmdPos = Vector3.Zero;
+                ActiveSwitchReset();
+                foreach (VROverlay o in overlays)
+                {
+                    Vector3 pos = o.Position;
+                    ActiveSwitchEval(o, ref hmdDir, ref hmdPos, ref pos);
+                }
+                ActiveSwitchApply();
+                return ActiveOverlay;
+            }
+        }
     }
 
     [Collection("Shared input and overlay state")]

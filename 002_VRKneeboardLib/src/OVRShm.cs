@@ -184,6 +184,7 @@ namespace VRKneeboardLib
         public bool Open(bool create = true)
         {
             bool cm = false;
+            MemoryMappedFile shm = null;
 
             if (Shm != null)
             {
@@ -193,7 +194,6 @@ namespace VRKneeboardLib
 
             try
             {
-                MemoryMappedFile shm;
                 if (create)
                 {
                     // The mutex is requested already owned, so when this process creates it, other
@@ -211,9 +211,9 @@ namespace VRKneeboardLib
                 }
 
 
-                // The header is reset when the mutex was newly created and also on every attach
-                // with create false, so an attaching reader clears whatever header it finds.
-                if(create == false || cm == true)
+                // The header is reset only when the mutex was newly created, while this process
+                // still owns it; an attach leaves the header the creator and writers set.
+                if(cm == true)
                 {
                     MemoryMappedViewAccessor shmView = shm.CreateViewAccessor();
 
@@ -260,6 +260,9 @@ namespace VRKneeboardLib
                 }
             }
 
+            // A failed attach keeps neither the mutex nor the map it opened.
+            shm?.Dispose();
+            Close();
             return false;
         }
 

@@ -196,15 +196,19 @@ namespace VRKneeboardLib
         {
             lock (_managerLockObj)
             {
-                // The texture is released before the overlay is destroyed. The overlay thread is
-                // then stopped only if no kneeboards remain active.
-                _texture?.Dispose();
-                _texture = null;
-                if (_overlayHandle != 0)
+                // The texture is released before the overlay is destroyed, under the bitmap lock
+                // so a Present on the overlay thread never hands over a freed texture. The overlay
+                // thread is then stopped only if no kneeboards remain active.
+                lock (_bmpLockObj)
                 {
-                    OpenVR.Overlay.HideOverlay(_overlayHandle);
-                    OpenVR.Overlay.DestroyOverlay(_overlayHandle);
-                    _overlayHandle = 0;
+                    _texture?.Dispose();
+                    _texture = null;
+                    if (_overlayHandle != 0)
+                    {
+                        OpenVR.Overlay.HideOverlay(_overlayHandle);
+                        OpenVR.Overlay.DestroyOverlay(_overlayHandle);
+                        _overlayHandle = 0;
+                    }
                 }
                 CheckAndStopThread();
             }
@@ -328,13 +332,13 @@ namespace VRKneeboardLib
                 CheckThread();
                 if (UseDynamicTexture)
                 {
-                    // Dynamic mode creates the texture once from the first image and later
-                    // overwrites its contents. Later images are written into a texture with the
-                    // first image's width and height.
-                    if (_texture == null)
+                    // Dynamic mode creates the texture from the first image and later overwrites
+                    // its contents. An image of another width or height gets a new texture.
+                    if (_texture == null || _texture.Description.Width != _image.Width || _texture.Description.Height != _image.Height)
                     {
                         // Requires _image to be set. Present calls this only after SetBitmapInt
                         // has raised _textureUpdated.
+                        _texture?.Dispose();
                         var dataRectangle = new DataRectangle(_image.Data, _image.Stride);
                         _texture = new Texture2D(_d3dDevice, new Texture2DDescription
                         {
@@ -352,12 +356,16 @@ namespace VRKneeboardLib
                     }
                     else
                     {
-                        // WriteDiscard hands back fresh memory, so the whole image of Stride *
-                        // Height bytes is written each time. For example, 1024 rows at a stride of
-                        // 4096 come to 4194304 bytes.
-                        _d3dDevice.ImmediateContext.MapSubresource(_texture, 0, MapMode.WriteDiscard, MapFlags.None,
+                        // WriteDiscard hands back fresh memory, so the whole image is written each
+                        // time, row by row: the mapped row pitch can differ from the image stride.
+                        // For example, 1024 rows of 1000 pixels come to 4000 bytes a row.
+                        var box = _d3dDevice.ImmediateContext.MapSubresource(_texture, 0, MapMode.WriteDiscard, MapFlags.None,
                             out DataStream stream);
-                        stream.Write(_image.Data, 0, _image.Stride * _image.Height);
+                        for (int y = 0; y < _image.Height; y++)
+                        {
+                            stream.Position = (long)y * box.RowPitch;
+                            stream.Write(_image.Data, y * _image.Stride, _image.Width * 4);
+                        }
                         _d3dDevice.ImmediateContext.UnmapSubresource(_texture, 0);
                     }
                 }

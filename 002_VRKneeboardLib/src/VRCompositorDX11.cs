@@ -41,6 +41,7 @@ namespace VRKneeboardLib
             }
         }
 
+        private readonly SharpDX.Direct2D1.Device _d2DDevice;
         private readonly DeviceContext _d2DDeviceContext;
 
         private Bitmap1 _background;
@@ -66,6 +67,7 @@ namespace VRKneeboardLib
             // Direct2D is built on the DXGI view of the same device, so its bitmaps and the
             // Direct3D resources share one GPU context and one flush.
             var d2DDevice = new SharpDX.Direct2D1.Device(_d3DDevice.QueryInterface<DxgiDevice>());
+            _d2DDevice = d2DDevice;
             var d2DDeviceContext = new DeviceContext(d2DDevice, DeviceContextOptions.None);
             d2DDeviceContext.DotsPerInch = new Size2F(Dpi, Dpi);
             d2DDeviceContext.AntialiasMode = AntialiasMode.PerPrimitive;
@@ -187,6 +189,7 @@ namespace VRKneeboardLib
         {
             lock (_lockObj)
             {
+                _notification?.Dispose();
                 if (bmp == null)
                 {
                     _notification = null;
@@ -452,6 +455,8 @@ namespace VRKneeboardLib
             catch (Exception e)
             {
                 Logger.Error(e);
+                result?.Dispose();
+                result = null;
             }
             finally
             {
@@ -510,8 +515,8 @@ namespace VRKneeboardLib
         private bool disposedValue = false; // To detect redundant calls
 
         /// <summary>
-        /// Only the window, its render target and the frame bitmaps are released here. The
-        /// disposedValue flag makes repeated calls harmless.
+        /// Releases the window, its render target, the frame and layer bitmaps, the brightness
+        /// effect and the devices. The disposedValue flag makes repeated calls harmless.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -524,6 +529,14 @@ namespace VRKneeboardLib
                     _drawBitmap?.Dispose();
                     _finalPassBitmap?.Dispose();
                     _cpuBitmap?.Dispose();
+                    _background?.Dispose();
+                    _strokes?.Dispose();
+                    _cursor?.Dispose();
+                    _notification?.Dispose();
+                    _brightnessEffect?.Dispose();
+                    _d2DDeviceContext?.Dispose();
+                    _d2DDevice?.Dispose();
+                    _d3DDevice?.Dispose();
                 }
 
                 disposedValue = true;

@@ -724,10 +724,10 @@ namespace VRKneeboardLib
         /// <param name="ovlPos">Position of the overlay</param>
         protected static float GetOverlayToHMDDirAngle(ref OpenTK.Vector3 hmdDir, ref OpenTK.Vector3 hmdPos, ref OpenTK.Vector3 ovlPos)
         {
-            // Neither vector is normalized, so the result grows with the distance to the overlay
-            // as well as with alignment.
+            // The direction to the overlay is normalized, so the result follows alignment alone,
+            // not the distance to the overlay.
             OpenTK.Vector3 toOvl = ovlPos - hmdPos;
-            return OpenTK.Vector3.Dot(hmdDir, toOvl);
+            return OpenTK.Vector3.Dot(hmdDir, toOvl.Normalized());
         }
 
         protected static readonly object _managerLockObj = new object();
@@ -792,9 +792,9 @@ namespace VRKneeboardLib
                         selectedOvl.ArrangeTranslation = null;
                     }
 
-                    selectedOvl = null;
-                    // selectedOvl is already null here, so listeners get a null source.
+                    // Listeners get the overlay that was moved as the source.
                     ArrangeEnded?.Invoke(selectedOvl, new EventArgs());
+                    selectedOvl = null;
                 }
                 else if (selectedOvl != null)
                 {
@@ -840,9 +840,8 @@ namespace VRKneeboardLib
             {
                 case VrSwitchMode.AUTO_CLOSER:
                 {
-                    // The absolute value makes overlays behind the viewer score as if they were in
-                    // front. Because the vector is unnormalized, distance also raises the score.
-                    float cosTheta = Math.Abs(GetOverlayToHMDDirAngle(ref hmdDir, ref hmdPos, ref kb._position));
+                    // Overlays behind the viewer score below those in front.
+                    float cosTheta = GetOverlayToHMDDirAngle(ref hmdDir, ref hmdPos, ref kb._position);
 
                     if (cosTheta > SwitchMaxCosTheta)
                     {

@@ -121,8 +121,9 @@ namespace VRKneeboardLib
                 {
                     // Short-circuit order matters: Wait is reached only when nothing is pending.
                     // If it were reached with a flag already set, the thread could sleep through
-                    // work that was signalled before it started waiting.
-                    if (first || contentNotified || strokesNotified || cursorNotified || Monitor.Wait(_evt))
+                    // work that was signalled before it started waiting. _thExit is read under
+                    // the lock, so a StopVR pulse sent before the Wait is not lost.
+                    if (!_thExit && (first || contentNotified || strokesNotified || cursorNotified || Monitor.Wait(_evt)))
                     {
                         content = contentNotified;
                         strokes = strokesNotified;
@@ -450,15 +451,15 @@ namespace VRKneeboardLib
         {
             Source.Dispatcher.Invoke(() =>
             {
-                // The render thread is started even if StartOverlay returns false. In that case
-                // vron stays false, so UpdateVRContent does nothing.
-                vron = Overlay.StartOverlay();
                 if (_th != null)
                 {
                     // StopVR resets vron to false, so any earlier render thread is stopped before
                     // a new one is created.
                     StopVR();
                 }
+                // The render thread is started even if StartOverlay returns false. In that case
+                // vron stays false, so UpdateVRContent does nothing.
+                vron = Overlay.StartOverlay();
                 _thExit = false;
                 _th = new Thread(ThRun);
                 _th.Start();
