@@ -241,7 +241,7 @@ namespace VRKneeboard {
             // This step is skipped when --startovr already started the overlay. The arguments are
             // the exe path followed by its arguments, for example "app.exe -x --force_enable_VR".
             // They stay empty when no exe is set.
-            if (startOVR == false && VRKCurProfile.VR_Mode == 1) {
+            if (startOVR == false && VRKCurProfile.VR_Mode == (int)VRMode.OculusVR) {
                 var args = "";
                 if (VRKCurProfile.OVR_Exe.Trim().Length > 0) {
                     args = VRKCurProfile.OVR_Exe + " " + VRKCurProfile.OVR_ExeArgs;
@@ -313,10 +313,10 @@ namespace VRKneeboard {
         public static VROverlay NewVROverlayInstance() {
             // ForceOculusMode overrides the profile. VR_Mode 0 selects OpenVR, and any other value
             // gets a dummy overlay.
-            if (VRKCurProfile.VR_Mode == 1 || ForceOculusMode) {
+            if (VRKCurProfile.VR_Mode == (int)VRMode.OculusVR || ForceOculusMode) {
                 return new OculusVROverlay();
             }
-            else if(VRKCurProfile.VR_Mode == 0) {
+            else if(VRKCurProfile.VR_Mode == (int)VRMode.SteamVR) {
                 return new OpenVROverlay();
             }
             return new DummyVROverlay();

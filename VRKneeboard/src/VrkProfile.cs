@@ -8,6 +8,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Xml;
 using VRKneeboardLib;
 
@@ -390,25 +391,25 @@ namespace VRKneeboard
 				}
 				else
 				{
-					this[Tablet_RotationKey] = 90;
+					this[Tablet_RotationKey] = (int)TabletRotation.ROT_90;
 					Dirty = true;
 				}
 			}
 
 			if (!ContainsKey(Tablet_Rotation2Key))
 			{
-				this[Tablet_Rotation2Key] = 90;
+				this[Tablet_Rotation2Key] = (int)TabletRotation.ROT_90;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(TabsLocationKey))
 			{
-				this[TabsLocationKey] = 0;
+				this[TabsLocationKey] = (int)Dock.Left;
 				Dirty = true;
 			}
 			if (!ContainsKey(BookmarksLocationKey))
 			{
-				this[BookmarksLocationKey] = 3;
+				this[BookmarksLocationKey] = (int)Dock.Bottom;
 				Dirty = true;
 			}
 
@@ -441,7 +442,7 @@ namespace VRKneeboard
 			}
 			if (!ContainsKey(DCS_DefaultCoalitionKey))
 			{
-				this[DCS_DefaultCoalitionKey] = 0;
+				this[DCS_DefaultCoalitionKey] = (int)DCS.Coalition.Blue;
 				Dirty = true;
 			}
 			if (!ContainsKey(ReopenLastKey))
@@ -459,7 +460,7 @@ namespace VRKneeboard
 			// is kept as is. This rescale does not set Dirty.
 			if (!ContainsKey(SuperSamplingKey))
 			{
-				this[SuperSamplingKey] = 20;
+				this[SuperSamplingKey] = (int)SuperSamplingRatio.SS2X;
 				Dirty = true;
 			}
 			else
@@ -565,13 +566,13 @@ namespace VRKneeboard
 
 			if (!ContainsKey(VR_ModeKey))
 			{
-				this[VR_ModeKey] = 0;
+				this[VR_ModeKey] = (int)VRMode.SteamVR;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(VR_SwitchModeKey))
 			{
-				this[VR_SwitchModeKey] = 0;
+				this[VR_SwitchModeKey] = (int)VrSwitchMode.AUTO_CLOSER;
 				Dirty = true;
 			}
 
@@ -595,7 +596,7 @@ namespace VRKneeboard
 
 			if (!ContainsKey(OVR_3DApiKey))
 			{
-				this[OVR_3DApiKey] = 0;
+				this[OVR_3DApiKey] = (int)Api3D.DX11;
 				Dirty = true;
 			}
 
@@ -683,13 +684,13 @@ namespace VRKneeboard
 			if (!ContainsKey(TabsLocation2Key))
 			{
 				// Tabs of the second kneeboard default to location 2, while the first uses 0.
-				this[TabsLocation2Key] = 2;
+				this[TabsLocation2Key] = (int)Dock.Right;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(BookmarksLocation2Key))
 			{
-				this[BookmarksLocation2Key] = 3;
+				this[BookmarksLocation2Key] = (int)Dock.Bottom;
 				Dirty = true;
 			}
 
