@@ -55,8 +55,7 @@ namespace VRKneeboard {
         static App() {
             var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
             foreach (ManagementObject mo in searcher.Get()) {
-                var v = mo["ProcessorId"];
-                if (v is string str) {
+                if (mo["ProcessorId"] is string str) {
                     ProcId = str;
                     break;
                 }

@@ -62,11 +62,9 @@ namespace VRKneeboard
 			profilesWatcher.Renamed += ProfileWatcher_Renamed;
 
 			// Only *.vrkprof files are listed, each as a profile name without its extension.
-			var files = Directory.GetFiles(ProfilesPath, "*.vrkprof");
-			foreach (var f in files)
+			foreach (var f in Directory.GetFiles(ProfilesPath, "*.vrkprof"))
 			{
-				var pn = System.IO.Path.GetFileNameWithoutExtension(f);
-				Profiles.Add(pn);
+				Profiles.Add(System.IO.Path.GetFileNameWithoutExtension(f));
 			}
 
 			// Turning events on after the initial scan keeps a file that is created while the scan
@@ -206,8 +204,7 @@ namespace VRKneeboard
 			if (File.Exists(fullPath))
 			{
 				var str = File.ReadAllText(fullPath);
-				var obj = JsonConvert.DeserializeObject(str);
-				return new VrkProfile((JObject)obj);
+				return new VrkProfile((JObject)JsonConvert.DeserializeObject(str));
 			}
 
 			return null;

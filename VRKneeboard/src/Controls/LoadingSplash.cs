@@ -20,8 +20,7 @@ namespace VRKneeboard.Controls
         {
             InitializeComponent();
 
-            Window mainWin = System.Windows.Application.Current.MainWindow;
-            MainWindow = mainWin;
+            MainWindow = System.Windows.Application.Current.MainWindow;
         }
 
         /// <summary>
