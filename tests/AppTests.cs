@@ -114,9 +114,9 @@ namespace VRKneeboard.Tests
         [Theory]
         [InlineData("legacy", true)]
         [InlineData("Missing", false)]
-        public void ProfilesExists(string name, bool exists)
+        public void ProfileExists(string name, bool exists)
         {
-            Assert.Equal(exists, VrkProfile.ProfilesExists(name));
+            Assert.Equal(exists, VrkProfile.ProfileExists(name));
         }
     }
 

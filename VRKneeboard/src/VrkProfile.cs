@@ -116,7 +116,7 @@ namespace VRKneeboard
 		/// The comparison ignores case and trims the stored names but not the argument, so "
 		/// Default" with a leading space never matches. A null argument throws.
 		/// </summary>
-		public static bool ProfilesExists(string profileName)
+		public static bool ProfileExists(string profileName)
 		{
 			foreach (var pn in Profiles)
 			{
