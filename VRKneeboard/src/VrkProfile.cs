@@ -767,13 +767,13 @@ namespace VRKneeboard
 					inpConf["PenTablets"] = penTabBindings;
 				}
 
-				var tid = VrkTabletManager.GetTablets();
-				if (tid.Length == 0) {
+				var tablets = VrkTabletManager.GetTablets();
+				if (tablets.Length == 0) {
 					throw new ProfileUpgradeException("No tablet connected");
 				}
 				// Only the first tablet is used, so with several tablets connected the result
 				// depends on the order GetTablets returns them in.
-				string tidstr = tid[0].TabletId;
+				string tidstr = tablets[0].TabletId;
 
 				// An old key is removed only if its binding was stored or was 0 (disabled). If a
 				// binding fails, its key stays and the whole upgrade runs again on the next call,
