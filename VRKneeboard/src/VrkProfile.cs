@@ -8,6 +8,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Xml;
 using VRKneeboardLib;
 
@@ -61,11 +62,9 @@ namespace VRKneeboard
 			profilesWatcher.Renamed += ProfileWatcher_Renamed;
 
 			// Only *.vrkprof files are listed, each as a profile name without its extension.
-			var files = Directory.GetFiles(ProfilesPath, "*.vrkprof");
-			foreach (var f in files)
+			foreach (var f in Directory.GetFiles(ProfilesPath, "*.vrkprof"))
 			{
-				var pn = System.IO.Path.GetFileNameWithoutExtension(f);
-				Profiles.Add(pn);
+				Profiles.Add(System.IO.Path.GetFileNameWithoutExtension(f));
 			}
 
 			// Turning events on after the initial scan keeps a file that is created while the scan
@@ -117,7 +116,7 @@ namespace VRKneeboard
 		/// The comparison ignores case and trims the stored names but not the argument, so "
 		/// Default" with a leading space never matches. A null argument throws.
 		/// </summary>
-		public static bool ProfilesExists(string profileName)
+		public static bool ProfileExists(string profileName)
 		{
 			foreach (var pn in Profiles)
 			{
@@ -205,8 +204,7 @@ namespace VRKneeboard
 			if (File.Exists(fullPath))
 			{
 				var str = File.ReadAllText(fullPath);
-				var obj = JsonConvert.DeserializeObject(str);
-				return new VrkProfile((JObject)obj);
+				return new VrkProfile((JObject)JsonConvert.DeserializeObject(str));
 			}
 
 			return null;
@@ -390,25 +388,25 @@ namespace VRKneeboard
 				}
 				else
 				{
-					this[Tablet_RotationKey] = 90;
+					this[Tablet_RotationKey] = (int)TabletRotation.ROT_90;
 					Dirty = true;
 				}
 			}
 
 			if (!ContainsKey(Tablet_Rotation2Key))
 			{
-				this[Tablet_Rotation2Key] = 90;
+				this[Tablet_Rotation2Key] = (int)TabletRotation.ROT_90;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(TabsLocationKey))
 			{
-				this[TabsLocationKey] = 0;
+				this[TabsLocationKey] = (int)Dock.Left;
 				Dirty = true;
 			}
 			if (!ContainsKey(BookmarksLocationKey))
 			{
-				this[BookmarksLocationKey] = 3;
+				this[BookmarksLocationKey] = (int)Dock.Bottom;
 				Dirty = true;
 			}
 
@@ -441,7 +439,7 @@ namespace VRKneeboard
 			}
 			if (!ContainsKey(DCS_DefaultCoalitionKey))
 			{
-				this[DCS_DefaultCoalitionKey] = 0;
+				this[DCS_DefaultCoalitionKey] = (int)DCS.Coalition.Blue;
 				Dirty = true;
 			}
 			if (!ContainsKey(ReopenLastKey))
@@ -459,7 +457,7 @@ namespace VRKneeboard
 			// is kept as is. This rescale does not set Dirty.
 			if (!ContainsKey(SuperSamplingKey))
 			{
-				this[SuperSamplingKey] = 20;
+				this[SuperSamplingKey] = (int)SuperSamplingRatio.SS2X;
 				Dirty = true;
 			}
 			else
@@ -565,13 +563,13 @@ namespace VRKneeboard
 
 			if (!ContainsKey(VR_ModeKey))
 			{
-				this[VR_ModeKey] = 0;
+				this[VR_ModeKey] = (int)VRMode.SteamVR;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(VR_SwitchModeKey))
 			{
-				this[VR_SwitchModeKey] = 0;
+				this[VR_SwitchModeKey] = (int)VrSwitchMode.AUTO_CLOSER;
 				Dirty = true;
 			}
 
@@ -595,7 +593,7 @@ namespace VRKneeboard
 
 			if (!ContainsKey(OVR_3DApiKey))
 			{
-				this[OVR_3DApiKey] = 0;
+				this[OVR_3DApiKey] = (int)Api3D.DX11;
 				Dirty = true;
 			}
 
@@ -683,13 +681,13 @@ namespace VRKneeboard
 			if (!ContainsKey(TabsLocation2Key))
 			{
 				// Tabs of the second kneeboard default to location 2, while the first uses 0.
-				this[TabsLocation2Key] = 2;
+				this[TabsLocation2Key] = (int)Dock.Right;
 				Dirty = true;
 			}
 
 			if (!ContainsKey(BookmarksLocation2Key))
 			{
-				this[BookmarksLocation2Key] = 3;
+				this[BookmarksLocation2Key] = (int)Dock.Bottom;
 				Dirty = true;
 			}
 
@@ -769,13 +767,13 @@ namespace VRKneeboard
 					inpConf["PenTablets"] = penTabBindings;
 				}
 
-				var tid = VrkTabletManager.GetTablets();
-				if (tid.Length == 0) {
+				var tablets = VrkTabletManager.GetTablets();
+				if (tablets.Length == 0) {
 					throw new ProfileUpgradeException("No tablet connected");
 				}
 				// Only the first tablet is used, so with several tablets connected the result
 				// depends on the order GetTablets returns them in.
-				string tidstr = tid[0].TabletId;
+				string tidstr = tablets[0].TabletId;
 
 				// An old key is removed only if its binding was stored or was 0 (disabled). If a
 				// binding fails, its key stays and the whole upgrade runs again on the next call,
