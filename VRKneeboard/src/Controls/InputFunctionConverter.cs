@@ -16,7 +16,7 @@ namespace VRKneeboard.Controls
     {
         public object Input
         {
-            get { return (object)GetValue(InputProperty); }
+            get { return GetValue(InputProperty); }
             set { SetValue(InputProperty, value); }
         }
 
@@ -150,8 +150,7 @@ namespace VRKneeboard.Controls
                             KeyCombo keyCombo = KeyCombo.Parse((string)jKeyboard["Keys"]);
                             // The function is stored as its integer value, so renumbering
                             // ButtonFunction members changes what saved configs mean.
-                            InputFunction k = new InputFunction(keyCombo, (ButtonFunction)((int)jKeyboard["Function"]));
-                            collection.Add(k);
+                            collection.Add(new InputFunction(keyCombo, (ButtonFunction)((int)jKeyboard["Function"])));
                         }
                         catch (Exception ex)
                         {
@@ -173,8 +172,7 @@ namespace VRKneeboard.Controls
                             // so parsing depends on its state at load time.
                             JoyBtnPov joyBtnPov = DxInput.Instance.BuildJoyBtn(
                                 (string)jJoyBtnPov["Button"]);
-                            InputFunction b = new InputFunction(joyBtnPov, (ButtonFunction)((int)jJoyBtnPov["Function"]));
-                            collection.Add(b);
+                            collection.Add(new InputFunction(joyBtnPov, (ButtonFunction)((int)jJoyBtnPov["Function"])));
                         }
                         catch(Exception ex)
                         {
@@ -194,8 +192,7 @@ namespace VRKneeboard.Controls
                             JObject jPenTabletButton = (JObject)j;
                             PenTabletButton penTabletButton = PenTabletButton.Parse(
                                 (string)jPenTabletButton["Button"]);
-                            InputFunction pt = new InputFunction(penTabletButton, (ButtonFunction)((int)jPenTabletButton["Function"]));
-                            collection.Add(pt);
+                            collection.Add(new InputFunction(penTabletButton, (ButtonFunction)((int)jPenTabletButton["Function"])));
                         }
                         catch (Exception ex)
                         {
