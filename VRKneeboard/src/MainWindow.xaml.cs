@@ -297,7 +297,7 @@ namespace VRKneeboard
                 }
                 else
                 {
-                    kb.Dectivate();
+                    kb.Deactivate();
                 }
             }
         }

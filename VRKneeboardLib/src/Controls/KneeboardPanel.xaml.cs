@@ -349,7 +349,7 @@ namespace VRKneeboardLib.Controls
             CurPanel?.Activate(KneeboardId);
         }
 
-        public void Dectivate()
+        public void Deactivate()
         {
             IsActive = false;
             CurPanel?.Deactivate();

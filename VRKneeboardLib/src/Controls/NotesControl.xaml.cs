@@ -69,7 +69,7 @@ namespace VRKneeboardLib.Controls
 
 		public static readonly DependencyProperty BottomBarProperty =
 			DependencyProperty.Register("BottomBar", typeof(bool), typeof(NotesControl),
-				new FrameworkPropertyMetadata(true, BottomParPropertyChanged));
+				new FrameworkPropertyMetadata(true, BottomBarPropertyChanged));
 
 		public static Color Stroke1_Color { get; set; }
 		public static int Stroke1_Size { get; set; }
@@ -162,7 +162,7 @@ namespace VRKneeboardLib.Controls
 			set { SetValue(BottomBarProperty, value); }
 		}
 
-		private static void BottomParPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		private static void BottomBarPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			if (d as NotesControl is NotesControl nc)
 			{
@@ -574,7 +574,7 @@ namespace VRKneeboardLib.Controls
 			}
 		}
 
-		private void AddWP_Click(object sender, System.Windows.RoutedEventArgs e)
+		private void AddPage_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			AddNewPage();
 			SelectedPageIndex = Pages.Count - 1;
