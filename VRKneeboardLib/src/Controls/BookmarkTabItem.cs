@@ -63,8 +63,7 @@ namespace VRKneeboardLib.Controls
 
         public BookmarkTabItem(string title, NotesBookmark bookmark)
         {
-            TextBlock tb = new TextBlock() { Text = title };
-            Header = tb;
+            Header = new TextBlock() { Text = title };
             Content = null;
             Bookmark = bookmark;
         }

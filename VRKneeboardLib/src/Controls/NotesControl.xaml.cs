@@ -164,7 +164,7 @@ namespace VRKneeboardLib.Controls
 
 		private static void BottomBarPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			if (d as NotesControl is NotesControl nc)
+			if (d is NotesControl nc)
 			{
 				// True puts the button bar in the bottom grid row (2), and false puts it in the
 				// top row (0).
@@ -1003,9 +1003,8 @@ namespace VRKneeboardLib.Controls
 				var b = (Bookmarks.Items[i] as BookmarkTabItem);
 				var bookmark = new JsonObject();
 				bookmark.Add("Name", JsonValue.CreateStringValue(b.Title));
-				var bo = bookmark;
-				b.Bookmark.Save(bo, dir);
-				bookmarks.Add(bo);
+				b.Bookmark.Save(bookmark, dir);
+				bookmarks.Add(bookmark);
 			}
 			config.Add("Bookmarks", bookmarks);
 		}
@@ -1507,10 +1506,9 @@ namespace VRKneeboardLib.Controls
 			DeactivatePage(SelectedPage);
 			_selectedPageIndex = -1;
 			var pages = Pages.ToArray();
-			var ret = pages;
 			Pages.Clear();
 			AddNewPage();
-			return ret;
+			return pages;
 		}
 
 		public void AttachPages(object[] pages)
