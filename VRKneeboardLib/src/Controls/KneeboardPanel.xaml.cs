@@ -589,7 +589,7 @@ namespace VRKneeboardLib.Controls
             {
                 // Only button 0 with the pen not inverted is routed. Other buttons and the
                 // inverted end are ignored here.
-                if (ea.Button == 0 && !ea.Inverted)
+                if (ea.Button == StylusButtonBit.None && !ea.Inverted)
                 {
                     var hit = new HitManager(this, ea);
                     VisualTreeHelper.HitTest(this, HitFilter, hit.BtnDownResultCb, hit.Point);
@@ -601,7 +601,7 @@ namespace VRKneeboardLib.Controls
         {
             Dispatcher.Invoke(() =>
             {
-                if (ea.Button == 0 && !ea.Inverted)
+                if (ea.Button == StylusButtonBit.None && !ea.Inverted)
                 {
                     var hit = new HitManager(this, ea);
                     VisualTreeHelper.HitTest(this, HitFilter, hit.BtnUpResultCb, hit.Point);
