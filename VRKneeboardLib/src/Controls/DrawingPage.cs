@@ -28,7 +28,7 @@ namespace VRKneeboardLib.Controls
 
         private NotesControl Parent { get; set; }
 
-        public void Save(JsonObject config, string filesdir, int pagenum, bool strokes, bool backgroud, Dictionary<string, int> savedDocuments)
+        public void Save(JsonObject config, string filesdir, int pagenum, bool strokes, bool background, Dictionary<string, int> savedDocuments)
         {
             if (strokes)
             {
@@ -42,7 +42,7 @@ namespace VRKneeboardLib.Controls
                 }
             }
             // The background is written only when the caller asks for it and the page has one.
-            if (backgroud && _page != null)
+            if (background && _page != null)
             {
                 _page.Save(config, filesdir, pagenum, savedDocuments);
             }

@@ -89,7 +89,7 @@ namespace VRKneeboardLib.Controls
         public static readonly DependencyProperty BarRowProperty =
             DependencyProperty.Register("BarRow", typeof(int), typeof(TextNotesControl), new FrameworkPropertyMetadata(2));
         public static readonly DependencyProperty BottomBarProperty =
-            DependencyProperty.Register("BottomBar", typeof(bool), typeof(TextNotesControl), new FrameworkPropertyMetadata(true, BottomParPropertyChanged));
+            DependencyProperty.Register("BottomBar", typeof(bool), typeof(TextNotesControl), new FrameworkPropertyMetadata(true, BottomBarPropertyChanged));
 
         public Dock BookmarksStripPlacement
         {
@@ -123,7 +123,7 @@ namespace VRKneeboardLib.Controls
         /// XAML and bindings set the property without calling the CLR setter, so BarRow is also
         /// kept in step here. Row 2 is the bottom row of the grid, and row 0 is the top.
         /// </summary>
-        private static void BottomParPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void BottomBarPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is TextNotesControl control)
             {
@@ -160,7 +160,7 @@ namespace VRKneeboardLib.Controls
             TextControl.FontSize = TextFontSize;
             TextControl.RenderTransform = Transform;
 
-            Loaded += NotesControl_Loaded;
+            Loaded += TextNotesControl_Loaded;
             VrkDynamicRenderer.InitInjector();
         }
 
@@ -205,7 +205,7 @@ namespace VRKneeboardLib.Controls
             return ActiveArea.TranslatePoint(new Point(0, 0), this);
         }
 
-        private void NotesControl_Loaded(object sender, RoutedEventArgs e)
+        private void TextNotesControl_Loaded(object sender, RoutedEventArgs e)
         {
             // The initial view is reported once the layout has a size.
             OnViewChanged(InkDocker.RenderSize, Scale);
