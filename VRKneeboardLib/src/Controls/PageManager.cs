@@ -263,7 +263,7 @@ namespace VRKneeboardLib.Controls
                 // The BitmapImage is built on the UI thread. OnLoad decodes the stream fully
                 // before the using block disposes it, and Freeze lets callers on other threads use
                 // the result.
-                BitmapImage bitmap = Application.Current.Dispatcher.Invoke(() =>
+                return Application.Current.Dispatcher.Invoke(() =>
                 {
                     BitmapImage image = new BitmapImage();
                     image.BeginInit();
@@ -274,8 +274,6 @@ namespace VRKneeboardLib.Controls
                     image.Freeze();
                     return image;
                 });
-
-                return bitmap;
             }
         }
 

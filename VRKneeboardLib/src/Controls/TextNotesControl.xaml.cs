@@ -652,8 +652,7 @@ namespace VRKneeboardLib.Controls
             for (int i = 0; i < Bookmarks.Items.Count; i++)
             {
                 BookmarkTabItem item = Bookmarks.Items[i] as BookmarkTabItem;
-                JsonObject b = new JsonObject{{ "Name", JsonValue.CreateStringValue(item.Title) }};
-                JsonObject bk = b;
+                JsonObject bk = new JsonObject{{ "Name", JsonValue.CreateStringValue(item.Title) }};
                 item.Bookmark.Save(bk, dir);
                 bookmarks.Add(bk);
             }
@@ -1002,8 +1001,7 @@ namespace VRKneeboardLib.Controls
             // The TextBox holds the current page's text until the page is deactivated.
             DeactivatePage(SelectedPage);
             _selectedPageIndex = -1;
-            object[] dp = Pages.ToArray();
-            object[] ret = dp;
+            object[] ret = Pages.ToArray();
             Pages.Clear();
             // One blank page is left so the panel is never empty, and AddNewPage selects and
             // shows it. The caller owns the returned pages.
