@@ -78,7 +78,7 @@ namespace VRKneeboardLib.Controls
                 case InkCanvasEditingMode.GestureOnly:
                 case InkCanvasEditingMode.Ink:
                     // Only btns == 0 starts a stroke; other button values are ignored.
-                    if (btns == 0)
+                    if (btns == StylusButtonBit.None)
                     {
                         winTabPoints = new StylusPointCollection();
                         StylusPoint sp = new StylusPoint(pt.X, pt.Y, pressureNormalized);
@@ -108,7 +108,7 @@ namespace VRKneeboardLib.Controls
                     break;
 
                 case InkCanvasEditingMode.EraseByStroke:
-                    if (btns == 0)
+                    if (btns == StylusButtonBit.None)
                         DeleteStroke(pt);
                     break;
             }
@@ -144,7 +144,7 @@ namespace VRKneeboardLib.Controls
             {
                 case InkCanvasEditingMode.GestureOnly:
                 case InkCanvasEditingMode.Ink:
-                    if (btns == 0)
+                    if (btns == StylusButtonBit.None)
                     {
                         if (winTabPoints != null)
                         {
@@ -201,7 +201,7 @@ namespace VRKneeboardLib.Controls
                     break;
 
                 case InkCanvasEditingMode.EraseByStroke:
-                    if (btns == 0)
+                    if (btns == StylusButtonBit.None)
                         DeleteStroke(pt);
                     break;
             }
