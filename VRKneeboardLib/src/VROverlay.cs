@@ -59,7 +59,7 @@ namespace VRKneeboardLib
         public static float FocusedHFactor { get; set; } = 1f;
         public static float FocusedWFactor { get; set; } = 1f;
 
-        private readonly object _colotMtxSync = new object();
+        private readonly object _colorMtxSync = new object();
         private float _defaultWidth;
         private float _focusedWidth;
         private bool _isFocused;
@@ -435,10 +435,10 @@ namespace VRKneeboardLib
 
         private bool UpdateIsFocused(ref OpenTK.Vector3 hmdPos, ref OpenTK.Vector3 hmdDir)
         {
-            bool isVisible = RayHitsOverlay(hmdDir, hmdPos);
+            bool rayHits = RayHitsOverlay(hmdDir, hmdPos);
 
-            IsFocused = isVisible;
-            return isVisible;
+            IsFocused = rayHits;
+            return rayHits;
         }
 
         /// <summary>
