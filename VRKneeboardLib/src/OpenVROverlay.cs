@@ -237,13 +237,13 @@ namespace VRKneeboardLib
 
             // The rotation is inverted before it becomes the overlay matrix. Removing this would
             // turn the page the opposite way.
-            Quaternion laser_rot = Quaternion.Invert(rot);
+            Quaternion invRot = Quaternion.Invert(rot);
             
-            var ovl_transform = new OpenVRUtils.RigidTransform(pos, laser_rot);
+            var ovl_transform = new OpenVRUtils.RigidTransform(pos, invRot);
 
-            var fish_txMat = ovl_transform.ToHmdMatrix34();
+            var txMat = ovl_transform.ToHmdMatrix34();
 
-            var overlayError = OpenVR.Overlay.SetOverlayTransformAbsolute(_overlayHandle, ETrackingUniverseOrigin.TrackingUniverseSeated, ref fish_txMat);
+            var overlayError = OpenVR.Overlay.SetOverlayTransformAbsolute(_overlayHandle, ETrackingUniverseOrigin.TrackingUniverseSeated, ref txMat);
             if (overlayError != EVROverlayError.None)
             {
                 Logger.Error("Unable to Set Overlay Tranformation: " + overlayError.ToString());
@@ -273,7 +273,7 @@ namespace VRKneeboardLib
             return true;
         }
 
-        protected static bool Is3DContexOk()
+        protected static bool Is3DContextOk()
         {
             return true;
         }
@@ -583,7 +583,7 @@ namespace VRKneeboardLib
                 timePerFrame = 1f / timePerFrame;
             }
 
-            float timeFromVsyncToPhotos = OpenVR.System.GetFloatTrackedDeviceProperty(OpenVR.k_unTrackedDeviceIndex_Hmd, ETrackedDeviceProperty.Prop_SecondsFromVsyncToPhotons_Float, ref propertyError);
+            float timeFromVsyncToPhotons = OpenVR.System.GetFloatTrackedDeviceProperty(OpenVR.k_unTrackedDeviceIndex_Hmd, ETrackedDeviceProperty.Prop_SecondsFromVsyncToPhotons_Float, ref propertyError);
             if (propertyError != ETrackedPropertyError.TrackedProp_Success)
             {
                 Logger.Error("Unable to get VSYNC to photons " + propertyError.ToString());
@@ -593,9 +593,9 @@ namespace VRKneeboardLib
             // Predicts to when this frame reaches the eye: two frames ahead, minus time already
             // spent since vsync, plus display latency. At 90 Hz with 0.004 s since vsync and 0.011
             // s to photons: 0.0222 - 0.004 + 0.011 = 0.0292 s.
-            float fSecondsSinceLastVsync = timePerFrame * 2 - timeSinceLastVsync + timeFromVsyncToPhotos;
+            float predictedSecondsFromNow = timePerFrame * 2 - timeSinceLastVsync + timeFromVsyncToPhotons;
 
-            OpenVR.System.GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin.TrackingUniverseSeated, fSecondsSinceLastVsync, renderPoses);
+            OpenVR.System.GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin.TrackingUniverseSeated, predictedSecondsFromNow, renderPoses);
 
             TrackedDevicePose_t poseTracked = renderPoses[OpenVR.k_unTrackedDeviceIndex_Hmd];
             if (!poseTracked.bDeviceIsConnected)
