@@ -277,23 +277,21 @@ namespace VRKneeboardLib
 
             ShmStruct data = new ShmStruct();
             GetStruct(ref data);
-            // The literal shifts below match the FLAGS_API_* constants: DX11 = bit 31, DX12 = 30,
-            // GL = 29, VK = 28.
-            data.Flags = 1;
+            data.Flags = ShmStruct.FLAGS_ENABLE;
 
             switch (api)
             {
                 case Api3D.DX11:
-                    data.Flags |= 1u << 31;
+                    data.Flags |= ShmStruct.FLAGS_API_D3D11;
                     break;
                 case Api3D.DX12:
-                    data.Flags |= 1u << 30;
+                    data.Flags |= ShmStruct.FLAGS_API_D3D12;
                     break;
                 case Api3D.GL:
-                    data.Flags |= 1u << 29;
+                    data.Flags |= ShmStruct.FLAGS_API_GL;
                     break;
                 case Api3D.VK:
-                    data.Flags |= 1u << 28;
+                    data.Flags |= ShmStruct.FLAGS_API_VK;
                     break;
             }
 

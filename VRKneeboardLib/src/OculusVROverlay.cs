@@ -362,9 +362,9 @@ namespace VRKneeboardLib
 
                     if (ArrangeWithControllers)
                     {
-                        hands[0] = GetController(header.LC_OrientationW, header.LC_OrientationX, header.LC_OrientationY, header.LC_OrientationZ,
+                        hands[(int)VrkVRControllerId.LeftHand] = GetController(header.LC_OrientationW, header.LC_OrientationX, header.LC_OrientationY, header.LC_OrientationZ,
                             header.LC_PositionX, header.LC_PositionY, header.LC_PositionZ, header.LC_Buttons);
-                        hands[1] = GetController(header.RC_OrientationW, header.RC_OrientationX, header.RC_OrientationY, header.RC_OrientationZ,
+                        hands[(int)VrkVRControllerId.RightHand] = GetController(header.RC_OrientationW, header.RC_OrientationX, header.RC_OrientationY, header.RC_OrientationZ,
                             header.RC_PositionX, header.RC_PositionY, header.RC_PositionZ, header.RC_Buttons);
                         RunArrangeSM(hands);
                     }

@@ -478,7 +478,7 @@ namespace VRKneeboardLib
         {
             Vector3 hmdPos = new Vector3(0, 0, 0);
             // Defaults to the origin looking down -Z until the first valid pose arrives.
-            Vector3 hmdDir = new Vector3(0, 0, -1);
+            Vector3 hmdDir = FORWARD;
 
             VrkHandStatus[] hands = new VrkHandStatus[2];
 
@@ -631,10 +631,10 @@ namespace VRKneeboardLib
                     switch (role)
                     {
                         case ETrackedControllerRole.LeftHand:
-                            hidx = 0;
+                            hidx = (int)VrkVRControllerId.LeftHand;
                             break;
                         case ETrackedControllerRole.RightHand:
-                            hidx = 1;
+                            hidx = (int)VrkVRControllerId.RightHand;
                             break;
                     }
 
