@@ -183,7 +183,7 @@ namespace VRKneeboardLib
         /// </summary>
         public bool Open(bool create = true)
         {
-            bool cm = false;
+            bool mutexCreated = false;
             MemoryMappedFile shm = null;
 
             if (Shm != null)
@@ -198,8 +198,8 @@ namespace VRKneeboardLib
                 {
                     // The mutex is requested already owned, so when this process creates it, other
                     // processes wait until the header has been zeroed and finally releases it.
-                    ShmMtx = new Mutex(true, ShmMtxName, out cm);
-                    Created = cm;
+                    ShmMtx = new Mutex(true, ShmMtxName, out mutexCreated);
+                    Created = mutexCreated;
                     shm = MemoryMappedFile.CreateOrOpen(ShmName, ShmSize);
                 }
                 else
@@ -213,7 +213,7 @@ namespace VRKneeboardLib
 
                 // The header is reset only when the mutex was newly created, while this process
                 // still owns it; an attach leaves the header the creator and writers set.
-                if(cm == true)
+                if(mutexCreated == true)
                 {
                     MemoryMappedViewAccessor shmView = shm.CreateViewAccessor();
 
@@ -238,10 +238,10 @@ namespace VRKneeboardLib
 
                 // The raw view address stays valid only while shmView is open; Close clears bmpPtr
                 // before it disposes the view.
-                var hdle = shmView.SafeMemoryMappedViewHandle.DangerousGetHandle();
+                var viewBase = shmView.SafeMemoryMappedViewHandle.DangerousGetHandle();
 
                 for (int i = 0; i < NumOverlays; i++)
-                    bmpPtr[i] = new IntPtr(hdle.ToInt64() + BmpOff + i * BmpMaxSize);
+                    bmpPtr[i] = new IntPtr(viewBase.ToInt64() + BmpOff + i * BmpMaxSize);
 
                 return true;
             }
@@ -254,7 +254,7 @@ namespace VRKneeboardLib
             {
                 // Only the creator owns the mutex at this point; releasing it without ownership
                 // would throw.
-                if(cm == true)
+                if(mutexCreated == true)
                 {
                     ShmMtx?.ReleaseMutex();
                 }
