@@ -13,7 +13,6 @@ using Rectangle = System.Drawing.Rectangle;
 using Size2 = SharpDX.Size2;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceContext = SharpDX.Direct2D1.DeviceContext;
-using MapFlags = SharpDX.Direct2D1.MapOptions;
 using RectangleF = SharpDX.Mathematics.Interop.RawRectangleF;
 using DxgiDevice = SharpDX.DXGI.Device;
 
@@ -293,7 +292,7 @@ namespace VRKneeboardLib
                         _brightnessEffect.BlackPoint = new RawVector2(0, 0);
                         // The white point maps input white (x = 1) to output level Brightness. For
                         // example, 0.6 dims pure white to 60 %. The black point stays at zero.
-                        _brightnessEffect.WhitePoint = new RawVector2(1f, (float)Brightness);
+                        _brightnessEffect.WhitePoint = new RawVector2(1f, Brightness);
                         _d2DDeviceContext.BeginDraw();
 
                         _d2DDeviceContext.DrawImage(_brightnessEffect);
@@ -357,7 +356,7 @@ namespace VRKneeboardLib
             _cpuBitmap.CopyFromRenderTarget(_d2DDeviceContext, new RawPoint(0, 0));
             try
             {
-                var rect = _cpuBitmap.Map(MapFlags.Read);
+                var rect = _cpuBitmap.Map(MapOptions.Read);
                 var result = new CompositorResult(_cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height, rect.Pitch);
                 Utilities.CopyMemory(result.Data, rect.DataPointer, rect.Pitch * _cpuBitmap.PixelSize.Height);
                 // Mirroring runs while the CPU bitmap is still mapped, inside the try, so Unmap
@@ -379,7 +378,7 @@ namespace VRKneeboardLib
             var r = new Rectangle(0, 0, _cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height);
             try
             {
-                var rect = _cpuBitmap.Map(MapFlags.Read);
+                var rect = _cpuBitmap.Map(MapOptions.Read);
                 _cpuBitmap.CopyFromRenderTarget(_d2DDeviceContext, new RawPoint(0, 0),
                     new RawRectangle(0, 0, _cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height));
                 var bmp = new System.Drawing.Bitmap(_cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height,
