@@ -94,7 +94,7 @@ namespace VRKneeboardLib
 
         readonly Stopwatch _stopWatch = new Stopwatch();
         readonly long[] _perfElapsed = new long[256];
-        int pcnt = 0;
+        int _perfIndex = 0;
 
         BitmapSource notificationBitmap = null;
         DateTime notificationStart = DateTime.MinValue;
@@ -266,11 +266,11 @@ namespace VRKneeboardLib
                                     // The index is advanced before the write, so slot 0 is filled
                                     // last in each cycle. The average is therefore logged once
                                     // every 256 timed renders.
-                                    pcnt = (pcnt + 1) % _perfElapsed.Length;
-                                    _perfElapsed[pcnt] = _stopWatch.ElapsedMilliseconds;
+                                    _perfIndex = (_perfIndex + 1) % _perfElapsed.Length;
+                                    _perfElapsed[_perfIndex] = _stopWatch.ElapsedMilliseconds;
                                     _stopWatch.Reset();
 
-                                    if (pcnt == 0)
+                                    if (_perfIndex == 0)
                                     {
                                         long avg = 0;
                                         foreach (var x in _perfElapsed) avg += x;
