@@ -13,7 +13,6 @@ using Rectangle = System.Drawing.Rectangle;
 using Size2 = SharpDX.Size2;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceContext = SharpDX.Direct2D1.DeviceContext;
-using RectangleF = SharpDX.Mathematics.Interop.RawRectangleF;
 using DxgiDevice = SharpDX.DXGI.Device;
 
 namespace VRKneeboardLib
@@ -242,7 +241,7 @@ namespace VRKneeboardLib
                     if (_strokes != null)
                     {
                         _d2DDeviceContext.DrawBitmap(_strokes,
-                            new RectangleF(StrokesPosition.X, StrokesPosition.Y,
+                            new RawRectangleF(StrokesPosition.X, StrokesPosition.Y,
                                 StrokesPosition.X + _strokes.Size.Width, StrokesPosition.Y + _strokes.Size.Height),
                             Alpha >= 0 ? Alpha : 1.0f,
                             BitmapInterpolationMode.NearestNeighbor);
@@ -256,7 +255,7 @@ namespace VRKneeboardLib
 
                         // Half sizes are truncated to whole units, so an odd width of 101 gives 50
                         // on each side and the drawn notification is one unit narrower.
-                        _d2DDeviceContext.DrawBitmap(_notification, new RectangleF(centerX - ((int)(_notification.Size.Width / 2)), centerY - ((int)(_notification.Size.Height / 2)),
+                        _d2DDeviceContext.DrawBitmap(_notification, new RawRectangleF(centerX - ((int)(_notification.Size.Width / 2)), centerY - ((int)(_notification.Size.Height / 2)),
                             centerX + ((int)(_notification.Size.Width / 2)), centerY + ((int)(_notification.Size.Height / 2))),
                             NotificationAlpha * (Alpha >= 0 ? Alpha : 1.0f),
                             BitmapInterpolationMode.NearestNeighbor);
@@ -272,7 +271,7 @@ namespace VRKneeboardLib
                             // CursorSize square around it. For example, a centre of (100, 100)
                             // with size 32 draws from (84, 84) to (116, 116).
                             var point = new System.Drawing.Point(CursorPosition.Value.X - CursorSize / 2, CursorPosition.Value.Y - CursorSize / 2);
-                            _d2DDeviceContext.DrawBitmap(_cursor, new RectangleF(point.X, point.Y,
+                            _d2DDeviceContext.DrawBitmap(_cursor, new RawRectangleF(point.X, point.Y,
                                     point.X + CursorSize, point.Y + CursorSize),
                                 Alpha >= 0 ? Alpha : 1.0f,
                                 BitmapInterpolationMode.NearestNeighbor);
