@@ -13,8 +13,6 @@ using Rectangle = System.Drawing.Rectangle;
 using Size2 = SharpDX.Size2;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceContext = SharpDX.Direct2D1.DeviceContext;
-using MapFlags = SharpDX.Direct2D1.MapOptions;
-using RectangleF = SharpDX.Mathematics.Interop.RawRectangleF;
 using DxgiDevice = SharpDX.DXGI.Device;
 
 namespace VRKneeboardLib
@@ -243,7 +241,7 @@ namespace VRKneeboardLib
                     if (_strokes != null)
                     {
                         _d2DDeviceContext.DrawBitmap(_strokes,
-                            new RectangleF(StrokesPosition.X, StrokesPosition.Y,
+                            new RawRectangleF(StrokesPosition.X, StrokesPosition.Y,
                                 StrokesPosition.X + _strokes.Size.Width, StrokesPosition.Y + _strokes.Size.Height),
                             Alpha >= 0 ? Alpha : 1.0f,
                             BitmapInterpolationMode.NearestNeighbor);
@@ -257,7 +255,7 @@ namespace VRKneeboardLib
 
                         // Half sizes are truncated to whole units, so an odd width of 101 gives 50
                         // on each side and the drawn notification is one unit narrower.
-                        _d2DDeviceContext.DrawBitmap(_notification, new RectangleF(centerX - ((int)(_notification.Size.Width / 2)), centerY - ((int)(_notification.Size.Height / 2)),
+                        _d2DDeviceContext.DrawBitmap(_notification, new RawRectangleF(centerX - ((int)(_notification.Size.Width / 2)), centerY - ((int)(_notification.Size.Height / 2)),
                             centerX + ((int)(_notification.Size.Width / 2)), centerY + ((int)(_notification.Size.Height / 2))),
                             NotificationAlpha * (Alpha >= 0 ? Alpha : 1.0f),
                             BitmapInterpolationMode.NearestNeighbor);
@@ -273,7 +271,7 @@ namespace VRKneeboardLib
                             // CursorSize square around it. For example, a centre of (100, 100)
                             // with size 32 draws from (84, 84) to (116, 116).
                             var point = new System.Drawing.Point(CursorPosition.Value.X - CursorSize / 2, CursorPosition.Value.Y - CursorSize / 2);
-                            _d2DDeviceContext.DrawBitmap(_cursor, new RectangleF(point.X, point.Y,
+                            _d2DDeviceContext.DrawBitmap(_cursor, new RawRectangleF(point.X, point.Y,
                                     point.X + CursorSize, point.Y + CursorSize),
                                 Alpha >= 0 ? Alpha : 1.0f,
                                 BitmapInterpolationMode.NearestNeighbor);
@@ -293,7 +291,7 @@ namespace VRKneeboardLib
                         _brightnessEffect.BlackPoint = new RawVector2(0, 0);
                         // The white point maps input white (x = 1) to output level Brightness. For
                         // example, 0.6 dims pure white to 60 %. The black point stays at zero.
-                        _brightnessEffect.WhitePoint = new RawVector2(1f, (float)Brightness);
+                        _brightnessEffect.WhitePoint = new RawVector2(1f, Brightness);
                         _d2DDeviceContext.BeginDraw();
 
                         _d2DDeviceContext.DrawImage(_brightnessEffect);
@@ -357,7 +355,7 @@ namespace VRKneeboardLib
             _cpuBitmap.CopyFromRenderTarget(_d2DDeviceContext, new RawPoint(0, 0));
             try
             {
-                var rect = _cpuBitmap.Map(MapFlags.Read);
+                var rect = _cpuBitmap.Map(MapOptions.Read);
                 var result = new CompositorResult(_cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height, rect.Pitch);
                 Utilities.CopyMemory(result.Data, rect.DataPointer, rect.Pitch * _cpuBitmap.PixelSize.Height);
                 // Mirroring runs while the CPU bitmap is still mapped, inside the try, so Unmap
@@ -379,7 +377,7 @@ namespace VRKneeboardLib
             var r = new Rectangle(0, 0, _cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height);
             try
             {
-                var rect = _cpuBitmap.Map(MapFlags.Read);
+                var rect = _cpuBitmap.Map(MapOptions.Read);
                 _cpuBitmap.CopyFromRenderTarget(_d2DDeviceContext, new RawPoint(0, 0),
                     new RawRectangle(0, 0, _cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height));
                 var bmp = new System.Drawing.Bitmap(_cpuBitmap.PixelSize.Width, _cpuBitmap.PixelSize.Height,
