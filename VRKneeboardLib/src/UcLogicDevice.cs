@@ -114,8 +114,8 @@ namespace VRKneeboardLib
         /// The last index selects the parameter block to decode: 100 uses 16-bit extents (V1) and
         /// 200 uses 24-bit extents (V2).
         /// </summary>
-        private static readonly Byte[] idxListV1 = new Byte[] { 0, 1, 2, 3, 100 };
-        private static readonly Byte[] idxListV2 = new Byte[] { 0, 1, 2, 3, 200 };
+        private static readonly Byte[] idxListV1 = new Byte[] { 0, 1, 2, 3, IDX_PARAMS_1 };
+        private static readonly Byte[] idxListV2 = new Byte[] { 0, 1, 2, 3, IDX_PARAMS_2 };
 
         private static readonly object _lockObj = new object();
         private static readonly List<UcLogicDevice> _devices = new List<UcLogicDevice>();
@@ -460,17 +460,17 @@ namespace VRKneeboardLib
         {
             // x * 16384 is computed in UInt32, so raw values above about 262143 wrap around before
             // the division.
-            UInt32 xres = (x * 16384) / MaxX;
-            UInt32 yres = (y * 26214) / MaxY;
+            UInt32 xres = (x * VrkTabletManager.ResX) / MaxX;
+            UInt32 yres = (y * VrkTabletManager.ResY) / MaxY;
 
             // Hysteresis on the tip bit: it is set above 1/32 of full pressure and cleared below
             // 1/64, which keeps the tip from flickering near the threshold. Between the two, the
             // bit the report carried is kept.
-            if (pressure > (MaxPressure / 32))
+            if (pressure > (MaxPressure / VrkTabletManager.HystHigh))
             {
                 buttons |= 1;
             }
-            if (pressure < (MaxPressure / 64))
+            if (pressure < (MaxPressure / VrkTabletManager.HystLow))
             {
                 buttons &= 0xFE;
             }

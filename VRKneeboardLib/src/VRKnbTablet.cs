@@ -289,7 +289,7 @@ namespace VRKneeboardLib
             // from 0 to 1 when maxpress is the device maximum.
             InAir = (pkt.pkNormalPressure == 0);
             // Bit 0x0010 of the packet status flags marks an inverted stylus.
-            Inverted = ((pkt.pkStatus & 0x0010) != 0);
+            Inverted = ((pkt.pkStatus & (uint)EWintabPacketStatusValue.TPS_INVERT) != 0);
             Position = GetPoint(pkt.pkX, pkt.pkY, rot, ctrl);
             Pressure = (float)pkt.pkNormalPressure / maxpress;
         }

@@ -228,10 +228,10 @@ namespace VRKneeboardLib
                 _context.OutOrgX = 0;
                 _context.OutOrgY = 0;
                 _context.OutOrgZ = 0;
-                _context.OutExtX = 16384;
+                _context.OutExtX = VrkTabletManager.ResX;
                 // The Y extent is negative, which flips the Y axis of the output coordinates
                 // relative to the input.
-                _context.OutExtY = -26214;
+                _context.OutExtY = -VrkTabletManager.ResY;
                 _context.OutExtZ = 100;
                 // With PK_BUTTONS in PktMode the tablet reports buttons as relative changes;
                 // without it, as absolute state. The button handling in WndProc depends on which
@@ -307,16 +307,16 @@ namespace VRKneeboardLib
                                 uint tstatus = 0x0001;
                                 // When this status bit is set the synthesized contact goes to bit
                                 // 8 instead of bit 0, so listeners see it as a different button.
-                                if ((packet.pkStatus & 0x0010) != 0)
+                                if ((packet.pkStatus & (uint)EWintabPacketStatusValue.TPS_INVERT) != 0)
                                     tstatus = 0x0100;
                                 btnv = (btnv & ~tstatus) | (_btnmask & tstatus);
                                 // Hysteresis on pressure: contact is set above 1/32 of the maximum
                                 // and cleared only below 1/64, so pressure between the two keeps
                                 // the previous state. With a maximum of 8192, contact sets above
                                 // 256 and clears below 128.
-                                if (packet.pkNormalPressure > _maxPressure / 32)
+                                if (packet.pkNormalPressure > _maxPressure / VrkTabletManager.HystHigh)
                                     btnv |= tstatus;
-                                if (packet.pkNormalPressure < _maxPressure / 64)
+                                if (packet.pkNormalPressure < _maxPressure / VrkTabletManager.HystLow)
                                     btnv &= ~tstatus;
                                 // A pressure crossing alone, with no change in the raw button
                                 // word, still counts as a button change and produces events.
@@ -344,7 +344,7 @@ namespace VRKneeboardLib
                             {
                                 // Status bit 0 set means the pen has left the context area; that
                                 // is reported as a leave event instead of a move.
-                                bool leftTablet = ((packet.pkStatus & 0x01) != 0);
+                                bool leftTablet = ((packet.pkStatus & (uint)EWintabPacketStatusValue.TPS_PROXIMITY) != 0);
                                 StylusEventArgs stylusEventArgs = new StylusEventArgs(packet, Rotation, ActiveControl, (uint)_maxPressure) { SourceId = TabletId };
                                 if (leftTablet)
                                     VrkTabletManager.OnStylusLeave(this, stylusEventArgs);
