@@ -23,8 +23,8 @@ namespace VRKneeboardLib
 
         private const string Device_GUID = "{ef819bec-8d42-4b80-835e-ecc72351ad6e}";
 
-        private const UInt32 HUION_VID = (UInt32)0x256c;
-        private const UInt32 UGEE_VID = (UInt32)0x28bd;
+        private const UInt32 HUION_VID = 0x256c;
+        private const UInt32 UGEE_VID = 0x28bd;
 
         public struct UcLogicDescriptor
         {

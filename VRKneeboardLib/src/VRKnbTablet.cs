@@ -231,7 +231,7 @@ namespace VRKneeboardLib
             // pkButtons packs the button number in the low 16 bits and the action code in the high
             // 16 bits.
             Button = (int)pkt.pkButtons & 0xffff;
-            Code = (VrkButtonCode)(int)((pkt.pkButtons >> 16) & 0xffff);
+            Code = (VrkButtonCode)((pkt.pkButtons >> 16) & 0xffff);
         }
 
         public TabButtonEventArgs(StylusEventArgs ea, int button, EWintabPacketButtonCode code) :
@@ -297,7 +297,7 @@ namespace VRKneeboardLib
         /// <summary>
         /// Express-key packets carry no position, so only the timestamp is kept.
         /// </summary>
-        public StylusEventArgs(WintabPacketExt pkt) : this((uint)pkt.pkBase.nTime)
+        public StylusEventArgs(WintabPacketExt pkt) : this(pkt.pkBase.nTime)
         {
         }
 
