@@ -35,11 +35,11 @@ namespace VRKneeboardLib
 
         private bool disposed;
 
-        public delegate void PenTableButtonHandler(object source, PenTabletButtonEventArgs ea);
+        public delegate void PenTabletButtonHandler(object source, PenTabletButtonEventArgs ea);
 
         public event KeyComboHandler KeyCombo;
-        public event PenTableButtonHandler PenTabletButtonPressed;
-        public event PenTableButtonHandler PenTabletButtonReleased;
+        public event PenTabletButtonHandler PenTabletButtonPressed;
+        public event PenTabletButtonHandler PenTabletButtonReleased;
 
 
         /// <summary>

@@ -624,10 +624,10 @@ namespace VRKneeboardLib
             // The path must contain "&mi_" followed by two decimal digits that equal the
             // descriptor's interface number. A path without "&mi_" is rejected, and non-numeric
             // digits make int.Parse throw.
-            int param_len = usbReg.DevicePath.IndexOf("&mi_");
-            if (param_len >= 0)
+            int miIndex = usbReg.DevicePath.IndexOf("&mi_");
+            if (miIndex >= 0)
             {
-                return (int.Parse(usbReg.DevicePath.Substring(param_len + 4, 2)) == descriptor.Value.Interface);
+                return (int.Parse(usbReg.DevicePath.Substring(miIndex + 4, 2)) == descriptor.Value.Interface);
             }
             return false;
         }
