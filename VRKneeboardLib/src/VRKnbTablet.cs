@@ -231,7 +231,7 @@ namespace VRKneeboardLib
             // pkButtons packs the button number in the low 16 bits and the action code in the high
             // 16 bits.
             Button = (int)pkt.pkButtons & 0xffff;
-            Code = (VrkButtonCode)(int)((pkt.pkButtons >> 16) & 0xffff);
+            Code = (VrkButtonCode)((pkt.pkButtons >> 16) & 0xffff);
         }
 
         public TabButtonEventArgs(StylusEventArgs ea, int button, EWintabPacketButtonCode code) :
@@ -289,7 +289,7 @@ namespace VRKneeboardLib
             // from 0 to 1 when maxpress is the device maximum.
             InAir = (pkt.pkNormalPressure == 0);
             // Bit 0x0010 of the packet status flags marks an inverted stylus.
-            Inverted = ((pkt.pkStatus & 0x0010) != 0);
+            Inverted = ((pkt.pkStatus & (uint)EWintabPacketStatusValue.TPS_INVERT) != 0);
             Position = GetPoint(pkt.pkX, pkt.pkY, rot, ctrl);
             Pressure = (float)pkt.pkNormalPressure / maxpress;
         }
@@ -297,7 +297,7 @@ namespace VRKneeboardLib
         /// <summary>
         /// Express-key packets carry no position, so only the timestamp is kept.
         /// </summary>
-        public StylusEventArgs(WintabPacketExt pkt) : this((uint)pkt.pkBase.nTime)
+        public StylusEventArgs(WintabPacketExt pkt) : this(pkt.pkBase.nTime)
         {
         }
 
